@@ -8,6 +8,8 @@ using Obvora.Core.Nodes;
 
 namespace Obvora.Core.Entitlement;
 
+using Config = ServiceLib.Models.Configs.Config;
+
 public sealed class EntitlementCoordinator {
     /// <summary>
     /// _requestGate keeps server calls one at a time. _applyGate keeps local state changes one at a

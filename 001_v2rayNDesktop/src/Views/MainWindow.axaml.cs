@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace v2rayN.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+namespace ServiceLib.Enums;
+
+public enum EConfigType
+{
+    VMess = 1,
+    Custom = 2,
+    Shadowsocks = 3,
+    SOCKS = 4,
+    VLESS = 5,
+    Trojan = 6,
+    Hysteria2 = 7,
+    WireGuard = 9,
+    HTTP = 10,
+}

@@ -1,0 +1,7 @@
+namespace ServiceLib.Enums;
+
+public enum ECoreType
+{
+    Xray = 2,
+    v2fly = 3,
+}
