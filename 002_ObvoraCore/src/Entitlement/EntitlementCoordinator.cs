@@ -78,6 +78,7 @@ public sealed class EntitlementCoordinator {
             p => !ProfileAccessPolicy.IsProtected(p) || EntitlementStore.IsEntitled();
         ProfileAccessHooks.CanExpose = ProfileAccessPolicy.CanViewDetails;
         ProfileAccessHooks.AdjustDelay = ProfileAccessPolicy.WeighedDelay;
+        ProductCoreConfig.Install();
     }
 
     private async Task CheckExpiryAsync(Config config) {
