@@ -6,7 +6,7 @@ public sealed class EventChannel<T>
     private readonly Lock _gate = new();
     private IObserver<T>[] _observers = [];
 
-    public void Publish(T value)
+    public void Publish(T value = default!)
     {
         IObserver<T>[] observers;
         lock (_gate)
