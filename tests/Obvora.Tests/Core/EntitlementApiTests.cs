@@ -128,6 +128,8 @@ public class EntitlementApiTests
         var codes = await api.PurchasedCodesAsync(ct);
         Assert.Equal("ABCD-EFGH-2345-6789", Assert.Single(codes!).Code);
 
+        // Drop a catalog another test may have cached, so this one comes from the answerer.
+        Obvora.Core.Storage.CoreStore.Instance.Set("external_catalog_cached_at_v1", null);
         var catalog = await api.CatalogAsync(ct);
         Assert.Equal("month", Assert.Single(catalog!.Plans).ProductId);
         Assert.Equal(["alipay"], catalog.Channels);
