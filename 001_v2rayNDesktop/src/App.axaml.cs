@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using ServiceLib.Manager;
 using v2rayN.Desktop.Views;
 
 namespace v2rayN.Desktop;
@@ -17,6 +18,8 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();
+            // The core is a separate process; it goes with the program.
+            desktop.Exit += (_, _) => CoreManager.Instance.CoreStop().Wait();
         }
         base.OnFrameworkInitializationCompleted();
     }

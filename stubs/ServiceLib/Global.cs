@@ -6,7 +6,7 @@ public static class Global
 {
     public const string ConfigFileName = "guiNConfig.json";
     public const string CoreConfigFileName = "config.json";
-    public const string SpeedPingTestUrl = "https://www.google.com/generate_204";
+    public const string SpeedPingTestUrl = "http://www.gstatic.com/generate_204";
 
     /// <summary>Protocols the proxy core runs; other parsed links are reported as unsupported.</summary>
     public static readonly List<EConfigType> XraySupportConfigType =

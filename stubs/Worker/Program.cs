@@ -26,7 +26,9 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 var app = builder.Build();
 
-using var remote = RemoteServer.Start(Path.Combine(data, "remote.json"));
+var remoteConfig = Path.Combine(Path.GetTempPath(), $"standin-remote-{apiBase.Port}.json");
+File.WriteAllText(remoteConfig, File.ReadAllText(Path.Combine(data, "remote.json")).Replace("BACKEND", $"127.0.0.1:{apiBase.Port}"));
+using var remote = RemoteServer.Start(remoteConfig);
 var release = Release.Build(Path.Combine(data, "release"), "1.1.0");
 var orders = new Orders();
 var accounts = new Accounts();
@@ -60,6 +62,10 @@ app.MapPost("/v1/promo/stats", (JsonObject body) =>
 });
 app.MapGet("/v1/desktop/version", () => Results.Json(new { version = release.Document(Path.Combine(data, "version.json"), apiBase.ToString().TrimEnd('/') + "/releases") }));
 app.MapGet("/releases/{name}", (string name) => name == release.FileName ? Results.File(release.Archive, "application/zip") : Results.NotFound());
+
+// The connectivity check the program's speed test requests: the remote servers route it here,
+// since this machine has no way out.
+app.MapGet("/generate_204", () => Results.StatusCode(204));
 
 app.MapGet("/pay/{orderNo}", (string orderNo) => Results.Content(
     $"<html><body><h1>Order {System.Net.WebUtility.HtmlEncode(orderNo)}</h1><p>This is the local stand-in backend: no payment can be made here.</p></body></html>", "text/html"));

@@ -39,6 +39,7 @@ internal sealed class RemoteServer : IDisposable
             if (process is { HasExited: false })
             {
                 process.Kill();
+                process.WaitForExit(5000);
             }
         }
         catch (InvalidOperationException)

@@ -7,7 +7,7 @@ using Obvora.Core;
 
 namespace Obvora.Tests;
 
-/// <summary>Runs the stand-in backend (stubs/Worker) on the settings' port for one test class, and keeps what it prints.</summary>
+/// <summary>Runs the stand-in backend (stubs/Worker) on the settings' port for the test run, and keeps what it prints.</summary>
 public sealed partial class StandInBackend : IDisposable
 {
     private readonly Process _process;
@@ -27,11 +27,28 @@ public sealed partial class StandInBackend : IDisposable
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) Output.Enqueue(e.Data); };
         _process.BeginOutputReadLine();
         var port = new Uri(AppSecrets.Instance.SubscriptionApiBackupBaseUrl).Port;
-        for (var i = 0; i < 100 && !Output.Any(l => l.StartsWith("Stand-in backend on")); i++)
+        for (var i = 0; i < 300 && !Listening(port); i++)
         {
             Thread.Sleep(100);
         }
-        using var probe = new TcpClient("127.0.0.1", port);
+        if (!Listening(port))
+        {
+            Dispose();
+            throw new InvalidOperationException("The stand-in backend did not start: " + string.Join("\n", Output));
+        }
+    }
+
+    private static bool Listening(int port)
+    {
+        try
+        {
+            using var probe = new TcpClient("127.0.0.1", port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
 
     /// <summary>The last verification code the backend "mailed" to an address.</summary>
@@ -48,6 +65,10 @@ public sealed partial class StandInBackend : IDisposable
     {
         // SIGTERM, so the backend stops its remote v2ray with itself.
         kill(_process.Id, 15);
-        _process.WaitForExit(10_000);
+        if (!_process.WaitForExit(10_000))
+        {
+            _process.Kill(entireProcessTree: true);
+            _process.WaitForExit();
+        }
     }
 }

@@ -5,7 +5,10 @@ using Avalonia.Headless.XUnit;
 using Obvora.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// One application and dispatcher for the whole run, as the program has.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AssemblyFixture(typeof(StandInBackend))]
 
 namespace Obvora.Tests;
 
@@ -19,6 +22,23 @@ internal static class TestSetup
     {
         Directory.CreateDirectory(ConfigDir);
         Environment.SetEnvironmentVariable("V2RAYN_CONFIG_DIR", ConfigDir);
+        // A core a test's window restarted in the background must not outlive the run.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            foreach (var core in System.Diagnostics.Process.GetProcessesByName("v2ray"))
+            {
+                try
+                {
+                    if (File.ReadAllText($"/proc/{core.Id}/cmdline").Contains(ConfigDir))
+                    {
+                        core.Kill();
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+        };
     }
 }
 

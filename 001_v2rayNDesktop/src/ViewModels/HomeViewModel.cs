@@ -240,8 +240,8 @@ public partial class HomeViewModel : MyReactiveObject
         SpeedText = IsConnected
             ? $"↓ {Utils.HumanFy(down)}/s   ↑ {Utils.HumanFy(up)}/s"
             : "—";
-        SpeedDirectText = string.Format(SR.TodayAndTotal, Utils.HumanFy(today.down + today.up),
-            Utils.HumanFy(total.down + total.up));
+        SpeedDirectText = string.Format(SR.TodayAndTotal, Utils.HumanFy(today.Down + today.Up),
+            Utils.HumanFy(total.Down + total.Up));
     }
 
     /// <summary>Checks the latest desktop build. Every successful check
@@ -374,7 +374,7 @@ public partial class HomeViewModel : MyReactiveObject
         // the selection is new and request a reload.
         var hadActiveServer = _config.IndexId.IsNotEmpty();
         var result = await FreeNodeService.Instance.RefreshAsync(_config, force);
-        // Every result rebuilds the lists and counts; only Applied and NewZeroKept also show a
+        // Every result rebuilds the lists and counts; only Imported and Empty also show a
         // notice, and other statuses show nothing.
         Dispatcher.UIThread.Post(async () =>
         {
@@ -385,7 +385,7 @@ public partial class HomeViewModel : MyReactiveObject
             await FreeQuota.RecomputeAsync();
             switch (result.Status)
             {
-                case FreeNodeRefreshStatus.Applied:
+                case FreeNodeRefreshStatus.Imported:
                     var profiles = await AppManager.Instance.ProfileItems("30e3cf73579bd567ce998616eb165388") ?? [];
                     var visibleCount = profiles.Count(p => ProfileAccessPolicy.CanAccess(p, EntitlementStore.IsEntitled()));
                     NoticeManager.Instance.Enqueue(string.Format(SR.RefreshDone, visibleCount));
@@ -394,7 +394,7 @@ public partial class HomeViewModel : MyReactiveObject
                         _main.ProfilesViewModel.ReloadRequested.Publish();
                     }
                     break;
-                case FreeNodeRefreshStatus.NewZeroKept:
+                case FreeNodeRefreshStatus.Empty:
                     NoticeManager.Instance.Enqueue(SR.RefreshFailed);
                     break;
             }

@@ -144,12 +144,12 @@ public sealed class TrafficWindow : Window
 
         var today = history.Today();
         _today.Text = string.Format(SR.TodayUsage,
-            Utils.HumanFy(today.down + today.up),
-            Utils.HumanFy(today.down),
-            Utils.HumanFy(today.up));
+            Utils.HumanFy(today.Down + today.Up),
+            Utils.HumanFy(today.Down),
+            Utils.HumanFy(today.Up));
 
         var total = history.Total();
-        _total.Text = string.Format(SR.TotalUsage, Utils.HumanFy(total.down + total.up));
+        _total.Text = string.Format(SR.TotalUsage, Utils.HumanFy(total.Down + total.Up));
 
         // Speed chart: KB/s, labels every 15 min for last 60.
         var last = history.LastMinutes(60);

@@ -40,11 +40,11 @@ public static class ConfigHandler
 
     public static async Task<int> SaveConfig(Config config)
     {
-        await SaveGate.WaitAsync();
+        await SaveGate.WaitAsync().ConfigureAwait(false);
         try
         {
             var path = Utils.GetConfigPath(Global.ConfigFileName);
-            await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(config, JsonOptions));
+            await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(config, JsonOptions)).ConfigureAwait(false);
             File.Move(path + ".tmp", path, true);
             return 0;
         }

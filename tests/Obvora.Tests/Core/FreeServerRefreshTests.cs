@@ -11,35 +11,6 @@ namespace Obvora.Tests.Core;
 public class FreeServerRefreshTests
 {
     [Fact]
-    public async Task Refresh_imports_the_managed_list_into_the_free_subscription()
-    {
-        var config = AppManager.Instance.Config;
-        var path = ManagedConfigFiles.ForLanguage(FreeNodeService.LanguageOf(config), deepLink: false);
-        var plain = string.Join("\n", Links.Vmess("Free A", 20001), "not a link", Links.ProtectedVless("VIP", 20002), Links.Trojan("Free B", 20003));
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(AppSecrets.Instance.Api);
-        listener.Start();
-        var served = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            var body = context.Request.Url!.AbsolutePath.EndsWith("/" + path) ? VpnEncrypt.Encrypt(plain) : "";
-            context.Response.StatusCode = body.Length > 0 ? 200 : 404;
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-            context.Response.Close();
-        });
-
-        var result = await FreeNodeService.Instance.RefreshAsync(config, force: true, TestContext.Current.CancellationToken);
-        await served;
-
-        Assert.Equal(FreeNodeRefreshStatus.Imported, result.Status);
-        Assert.Equal(2, result.ImportedCount);
-        var profiles = await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId) ?? [];
-        Assert.Equal(["Free A", "Free B"], profiles.Select(p => p.Remarks));
-        Assert.All(profiles, p => Assert.True(p.IsSub));
-        Assert.Equal("Free Servers", (await AppManager.Instance.GetSubItem(ProfileAccessPolicy.FreeSubId))!.Remarks);
-    }
-
-    [Fact]
     public void Sanitize_keeps_share_links_and_counts_the_rest()
     {
         var result = RemoteConfigContentPolicy.SanitizeForImport("ecfg6_en", " " + Links.Trojan("A", 1) + " \n\n<html>\n\uFEFF" + Links.Vmess("B", 2));

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Headless.XUnit;
 using Obvora.Core;
 using Obvora.Core.Entitlement;
 using Obvora.Core.Security;
@@ -78,12 +79,11 @@ public sealed class ProxyCoreTests : IDisposable
 
     public void Dispose()
     {
-        CoreManager.Instance.CoreStop().Wait();
         _remote.Kill();
         _site.Close();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Connect_carries_traffic_reports_latency_and_statistics_and_stops()
     {
         EntitlementCoordinator.InstallAccessHooks();
@@ -139,6 +139,9 @@ public sealed class ProxyCoreTests : IDisposable
         await CoreManager.Instance.CoreStop();
         Assert.False(CoreManager.Instance.IsRunningFor(server.IndexId));
         Assert.Null(CoreManager.Instance.RunningProfile);
+        // The remote of this server ends with the test, so it is not left selected for others.
+        await ServiceLib.Helper.SQLiteHelper.Instance.DeleteAsync(server);
+        config.IndexId = "";
     }
 
     private sealed class Collect(List<ServerSpeedItem> items) : IObserver<ServerSpeedItem>

@@ -10,8 +10,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public void Main_window_shows_the_four_pages()
     {
-        var window = new MainWindow();
-        window.Show();
+        var window = Ui.OpenMainWindow();
 
         var tabs = window.FindControl<TabControl>("tabPages")!;
         var headers = tabs.Items.Cast<TabItem>().Select(t => t.Header).ToList();

@@ -17,6 +17,7 @@ public class V2rayConfig
 public class Log4Ray
 {
     public string loglevel { get; set; } = "warning";
+    public string access { get; set; } = "none";
 }
 
 public class Inbounds4Ray

@@ -1,0 +1,53 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using v2rayN.Desktop.Views;
+
+namespace Obvora.Tests.Desktop;
+
+/// <summary>What a user does in a headless window: wait for a state, find a control, click it.</summary>
+internal static class Ui
+{
+    /// <summary>Opens the main window as the program does.</summary>
+    public static MainWindow OpenMainWindow()
+    {
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    public static async Task Until(Func<bool> done, int seconds = 20, Func<string>? state = null)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < end)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.True(done(), state?.Invoke());
+    }
+
+    public static T Find<T>(Visual root, string name) where T : Control =>
+        root.GetVisualDescendants().OfType<T>().First(c => c.Name == name);
+
+    /// <summary>Runs what a click runs: the bound command, else the click handlers.</summary>
+    public static void Click(Button button)
+    {
+        if (button.Command is { } command)
+        {
+            command.Execute(button.CommandParameter);
+        }
+        else
+        {
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+    }
+
+    public static IEnumerable<T> GetVisualDescendantsOfType<T>(this Visual root) => root.GetVisualDescendants().OfType<T>();
+
+    /// <summary>All text the visual shows, one text block a line.</summary>
+    public static string GetVisualDescendantsText(this Visual root) =>
+        string.Join("\n", root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+}
