@@ -62,11 +62,11 @@ internal sealed class Accounts
                     {
                         return Error("invalid_email", 400);
                     }
-                    if (_lastSent.TryGetValue(deviceId, out var last) && now - last < TimeSpan.FromSeconds(ResendSeconds))
+                    if (_lastSent.TryGetValue(deviceId + " " + email, out var last) && now - last < TimeSpan.FromSeconds(ResendSeconds))
                     {
                         return Error("email_rate_limited", 429, ResendSeconds - (int)(now - last).TotalSeconds);
                     }
-                    _lastSent[deviceId] = now;
+                    _lastSent[deviceId + " " + email] = now;
                     var id = NewId();
                     var challenge = new Challenge(deviceId, email, NewCode(), now + CodeLifetime);
                     _challenges[id] = challenge;

@@ -7,7 +7,7 @@ namespace Worker;
 
 internal sealed class Orders
 {
-    public const int BurstLimit = 3;
+    public const int BurstLimit = 2;
     public static readonly TimeSpan BurstWindow = TimeSpan.FromMinutes(1);
     private const string OrderAlphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ23456789";
 

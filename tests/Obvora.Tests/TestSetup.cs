@@ -22,6 +22,7 @@ internal static class TestSetup
     {
         Directory.CreateDirectory(ConfigDir);
         Environment.SetEnvironmentVariable("V2RAYN_CONFIG_DIR", ConfigDir);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(ConfigDir, "xdg"));
         // A core a test's window restarted in the background must not outlive the run.
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {

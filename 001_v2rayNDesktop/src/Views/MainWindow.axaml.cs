@@ -22,17 +22,33 @@ namespace v2rayN.Desktop.Views;
 public partial class MainWindow : Window
 {
     private const int ForcedUpdateSeconds = 10;
+    private static readonly Dictionary<string, string> SettingsDialogs = new()
+    {
+        ["checkupdate"] = "Core update", ["backup"] = "Backup and restore", ["uwp"] = "UWP loopback",
+    };
+
     private bool _launchPromoTried;
+    private bool _exiting;
+    private TrayIcon? _tray;
+    private readonly AutoSwitchService _autoSwitch;
 
     public MainWindowViewModel Main { get; }
 
     public HomeViewModel Home { get; }
 
+    public PremiumViewModel Premium { get; }
+
+    public SettingsViewModel Settings { get; }
+
     public MainWindow()
     {
         InitializeComponent();
-        Main = new MainWindowViewModel();
+        var log = new MsgViewModel();
+        Main = new MainWindowViewModel { ClipboardReader = () => AvaUtils.GetClipboardData(this) };
         Home = new HomeViewModel(Main);
+        Premium = new PremiumViewModel();
+        Settings = new SettingsViewModel(Main, Home);
+        _autoSwitch = new AutoSwitchService(Main);
         bdConnection.DataContext = Home;
 
         tabHome.Content = new HomeView { ViewModel = Home };
@@ -45,6 +61,36 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         };
         tabServers.Content = servers;
+        tabPremium.Content = new PremiumView { ViewModel = Premium };
+        var settings = new SettingsView { ViewModel = Settings };
+        settings.AttachLog(log);
+        tabSettings.Content = settings;
+        Listen(Settings.DialogRequested, name => LibraryDialogs.Show(SettingsDialogs.GetValueOrDefault(name, name)));
+        tabPages.SelectionChanged += (_, e) =>
+        {
+            if (e.Source != tabPages)
+            {
+                return;
+            }
+            if (tabPages.SelectedItem == tabPremium)
+            {
+                Premium.OnPageShown();
+            }
+            else if (e.RemovedItems.Contains(tabPremium))
+            {
+                Premium.OnPageHidden();
+            }
+        };
+        Closing += (_, e) =>
+        {
+            // With hide-to-tray on, closing the window only hides it; the tray icon brings it back or exits.
+            if (!_exiting && AppManager.Instance.Config.UiItem.Hide2TrayWhenClose && ShowTrayIcon())
+            {
+                e.Cancel = true;
+                Hide();
+            }
+        };
+        Closed += (_, _) => Premium.Cancel();
 
         btnConnect.Click += async (_, _) => await ConnectAsync();
         Listen(Home.ShowServersRequested, _ => tabPages.SelectedItem = tabServers);
@@ -52,9 +98,40 @@ public partial class MainWindow : Window
         Listen(Home.ForcedUpdateReady, plan => _ = ForcedUpdateAsync(plan));
         PromoCards.PremiumRequested += _ => Dispatcher.UIThread.Post(() => tabPages.SelectedItem = tabPremium);
         NoticeManager.Instance.Enqueued += message => Dispatcher.UIThread.Post(() => ShowNotice(message));
-        AppEvents.AppExitRequested.AsObservable().Subscribe(new Listener<RxVoid>(_ => Dispatcher.UIThread.Post(() =>
-            (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown())));
+        AppEvents.AppExitRequested.Listen(_ => Dispatcher.UIThread.Post(() =>
+            (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown()));
         Opened += async (_, _) => await TryLaunchPromoAsync();
+    }
+
+    /// <summary>The tray icon that shows the window again or exits; false where the platform has no tray.</summary>
+    private bool ShowTrayIcon()
+    {
+        if (Application.Current is not { ApplicationLifetime: IClassicDesktopStyleApplicationLifetime desktop } app)
+        {
+            return false;
+        }
+        if (_tray is null)
+        {
+            var show = new NativeMenuItem(SR.AppMenu);
+            show.Click += (_, _) => RestoreFromTray();
+            var exit = new NativeMenuItem(ServiceLib.Resx.ResUI.menuExit);
+            exit.Click += (_, _) =>
+            {
+                _exiting = true;
+                desktop.Shutdown();
+            };
+            _tray = new TrayIcon { Icon = Icon, ToolTipText = SR.AppMenu, Menu = new NativeMenu { Items = { show, exit } } };
+            _tray.Clicked += (_, _) => RestoreFromTray();
+            TrayIcon.SetIcons(app, new TrayIcons { _tray });
+        }
+        _tray.IsVisible = true;
+        return true;
+    }
+
+    private void RestoreFromTray()
+    {
+        Show();
+        Activate();
     }
 
     /// <summary>The connection button: a user who is not entitled first sees the connect promo for the policy's wait.</summary>
@@ -144,12 +221,5 @@ public partial class MainWindow : Window
     }
 
     private static void Listen<T>(EventChannel<T> channel, Action<T> onNext) =>
-        channel.AsObservable().Subscribe(new Listener<T>(value => Dispatcher.UIThread.Post(() => onNext(value))));
-
-    private sealed class Listener<T>(Action<T> onNext) : IObserver<T>
-    {
-        public void OnNext(T value) => onNext(value);
-        public void OnError(Exception error) { }
-        public void OnCompleted() { }
-    }
+        channel.Listen(value => Dispatcher.UIThread.Post(() => onNext(value)));
 }

@@ -21,6 +21,16 @@ public sealed class EventChannel<T>
 
     public IObservable<T> AsObservable() => new Stream(this);
 
+    /// <summary>Calls <paramref name="onNext"/> with each value published until the result is disposed.</summary>
+    public IDisposable Listen(Action<T> onNext) => AsObservable().Subscribe(new Listener(onNext));
+
+    private sealed class Listener(Action<T> onNext) : IObserver<T>
+    {
+        public void OnNext(T value) => onNext(value);
+        public void OnError(Exception error) { }
+        public void OnCompleted() { }
+    }
+
     private sealed class Stream(EventChannel<T> channel) : IObservable<T>
     {
         public IDisposable Subscribe(IObserver<T> observer)

@@ -27,6 +27,8 @@ public static class CoreConfigHandler
         new() { Id = "bypass-lan", Remarks = "Bypass LAN", RuleSet = """[{"type":"field","outboundTag":"direct","ip":["10.0.0.0/8","172.16.0.0/12","192.168.0.0/16","169.254.0.0/16","fc00::/7","fe80::/10"]}]""" },
         new() { Id = "global", Remarks = "Global", RuleSet = "[]" },
         new() { Id = "direct", Remarks = "Direct", RuleSet = """[{"type":"field","outboundTag":"direct","network":"tcp,udp"}]""" },
+        new() { Id = "russia", Remarks = "Bypass LAN and Russian sites", RuleSet = """[{"type":"field","outboundTag":"direct","ip":["10.0.0.0/8","172.16.0.0/12","192.168.0.0/16"]},{"type":"field","outboundTag":"direct","domain":["domain:ru","domain:xn--p1ai","domain:su"]}]""" },
+        new() { Id = "iran", Remarks = "Bypass LAN and Iranian sites", RuleSet = """[{"type":"field","outboundTag":"direct","ip":["10.0.0.0/8","172.16.0.0/12","192.168.0.0/16"]},{"type":"field","outboundTag":"direct","domain":["domain:ir"]}]""" },
     ];
 
     public static int ApiPort(Config config) => config.Inbound[0].LocalPort + 2;

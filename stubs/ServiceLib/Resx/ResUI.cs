@@ -10,4 +10,5 @@ public static class ResUI
     public static string TbSettingsSetUWP => "Set Win10 UWP Loopback";
     public static string menuRegionalPresetsRussia => "Russia";
     public static string menuRegionalPresetsIran => "Iran";
+    public static string menuExit => "Exit";
 }

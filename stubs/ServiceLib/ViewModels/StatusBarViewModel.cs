@@ -34,6 +34,9 @@ public sealed class StatusBarViewModel : MyReactiveObject
         SysProxyHandler.UpdateSysProxy(_config);
     }
 
+    /// <summary>The delay each availability test measured for the running server (-1 failed).</summary>
+    public EventChannel<int> AvailabilityTested { get; } = new();
+
     /// <summary>Asks the window's main model to restart the core with the current settings.</summary>
     public EventChannel<RxVoid> ReloadRequested { get; } = new();
 
@@ -145,5 +148,6 @@ public sealed class StatusBarViewModel : MyReactiveObject
             await ProfileExManager.Instance.SetTestDelay(running, delay);
         }
         RunningInfoDisplay = delay > 0 ? $"{delay} ms, none" : $"{ResUI.OperationFailed}, none";
+        AvailabilityTested.Publish(delay);
     }
 }

@@ -131,6 +131,7 @@ public class EntitlementApiTests
         // Drop a catalog another test may have cached, so this one comes from the answerer.
         Obvora.Core.Storage.CoreStore.Instance.Set("external_catalog_cached_at_v1", null);
         var catalog = await api.CatalogAsync(ct);
+        Obvora.Core.Storage.CoreStore.Instance.Set("external_catalog_cached_at_v1", null);
         Assert.Equal("month", Assert.Single(catalog!.Plans).ProductId);
         Assert.Equal(["alipay"], catalog.Channels);
     }

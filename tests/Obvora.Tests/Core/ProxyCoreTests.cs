@@ -108,10 +108,28 @@ public sealed class ProxyCoreTests : IDisposable
         Assert.DoesNotContain(SecureBrowsing.SinkholeTag, written);
         Assert.False(ProductCoreConfig.IsStale);
 
+        // A window of another test may still restart the core once for its own settings; a
+        // request cut by that restart is made again.
         using var http = new HttpClient(new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{config.Inbound[0].LocalPort + 1}") });
-        Assert.Equal(50_000, (await http.GetStringAsync(_siteUrl, TestContext.Current.CancellationToken)).Length);
+        var body = "";
+        for (var i = 0; i < 3 && body.Length == 0; i++)
+        {
+            try
+            {
+                body = await http.GetStringAsync(_siteUrl, TestContext.Current.CancellationToken);
+            }
+            catch (HttpRequestException)
+            {
+                await Task.Delay(500, TestContext.Current.CancellationToken);
+            }
+        }
+        Assert.Equal(50_000, body.Length);
 
         await StatusBarViewModel.Instance.TestServerAvailability();
+        for (var i = 0; i < 2 && !StatusBarViewModel.Instance.RunningInfoDisplay.EndsWith(" ms, none"); i++)
+        {
+            await StatusBarViewModel.Instance.TestServerAvailability();
+        }
         Assert.Matches(@"^\d+ ms, none$", StatusBarViewModel.Instance.RunningInfoDisplay);
         Assert.Contains((await ProfileExManager.Instance.GetProfileExs()), e => e.IndexId == server.IndexId && e.Delay > 0);
 

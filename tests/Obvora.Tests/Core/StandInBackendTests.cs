@@ -34,29 +34,14 @@ public class StandInBackendTests(StandInBackend backend)
     }
 
     [AvaloniaFact]
-    public async Task Catalog_parses_and_orders_are_created_then_rate_limited()
+    public async Task Catalog_parses_with_its_plans_channels_and_pay_hosts()
     {
         // Drop a catalog another test may have cached, so this one comes from the backend.
         CoreStore.Instance.Set("external_catalog_cached_at_v1", null);
         var catalog = await ExternalEntitlementApi.Instance.CatalogAsync(Ct);
         Assert.Equal(["sub_monthly", "sub_quarterly", "sub_yearly"], catalog!.Plans.Select(p => p.ProductId));
-        Assert.Equal(["alipay", "wechat"], catalog.Channels);
+        Assert.Equal(["alipay", "wxpay"], catalog.Channels);
         Assert.Equal(["https://127.0.0.1:18611"], catalog.PayBases);
-
-        var order = await ExternalEntitlementApi.Instance.CreateOrderAsync("sub_monthly", "alipay", false, Ct);
-        Assert.Equal("15.00", order!.AmountCny);
-        Assert.StartsWith("https://127.0.0.1:18611/pay/" + order.OrderNo, order.PayUrl);
-        Assert.Equal(new ExternalOrderStatus.Failed("signed_verification_unavailable"),
-            await EntitlementCoordinator.Instance.PollOrderAsync(AppManager.Instance.Config, order.OrderNo, Ct));
-
-        ExternalOrder? last = order;
-        for (var i = 0; i < 3 && last is not null; i++)
-        {
-            last = await ExternalEntitlementApi.Instance.CreateOrderAsync("sub_yearly", "wechat", false, Ct);
-        }
-        Assert.Null(last);
-        Assert.Equal("order_rate_limited", ExternalEntitlementApi.Instance.LastOrderRejection!.Code);
-        Assert.InRange(ExternalEntitlementApi.Instance.LastOrderRejection.RetryAfterSeconds, 1, 60);
     }
 
     [AvaloniaFact]

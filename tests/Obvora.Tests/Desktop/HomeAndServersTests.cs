@@ -21,6 +21,7 @@ public class HomeAndServersTests
     {
         var window = Ui.OpenMainWindow();
         await Ui.Until(() => window.Home.FreeServersText.Length > 0 && window.Home.FreeServersText != SR.Refreshing);
+        await Ui.Settle();
         return window;
     }
 

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using v2rayN.Desktop.Views;
+using Common = v2rayN.Desktop.Common;
 
 namespace Obvora.Tests.Desktop;
 
@@ -29,8 +30,23 @@ internal static class Ui
         Assert.True(done(), state?.Invoke());
     }
 
+    /// <summary>Lets posted work run, as the time between two clicks of a user does.</summary>
+    public static async Task Settle()
+    {
+        for (var i = 0; i < 5; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
     public static T Find<T>(Visual root, string name) where T : Control =>
         root.GetVisualDescendants().OfType<T>().First(c => c.Name == name);
+
+    public static T Find<T>(Visual root, Func<T, bool> match) where T : Control =>
+        root.GetVisualDescendants().OfType<T>().First(match);
+
+    public static Task SetClipboard(Visual visual, string text) => Common.AvaUtils.SetClipboardData(visual, text);
 
     /// <summary>Runs what a click runs: the bound command, else the click handlers.</summary>
     public static void Click(Button button)

@@ -1,0 +1,226 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using Obvora.Core;
+using Obvora.Core.Entitlement;
+using Obvora.Core.Nodes;
+using Obvora.Core.Routing;
+using ReactiveUI.Primitives.Signals;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.ViewModels;
+using v2rayN.Desktop.Common;
+using v2rayN.Desktop.ViewModels;
+using v2rayN.Desktop.Views;
+
+namespace Obvora.Tests.Desktop;
+
+/// <summary>The Premium and Settings pages as the window joins them, against the stand-in backend.</summary>
+public class PremiumAndSettingsTests(StandInBackend backend)
+{
+    private static async Task<MainWindow> OpenAsync(int page)
+    {
+        var window = Ui.OpenMainWindow();
+        window.FindControl<TabControl>("tabPages")!.SelectedIndex = page;
+        await Ui.Until(() => window.Home.FreeServersText.Length > 0 && window.Home.FreeServersText != SR.Refreshing);
+        await Ui.Settle();
+        return window;
+    }
+
+    private static string Notices(MainWindow window) => Ui.Find<StackPanel>(window, "pnlNotices").GetVisualDescendantsText();
+
+    private static Task Entitle()
+    {
+        var now = EntitlementStore.Now();
+        EntitlementStore.Store(new DefinitiveVerification(true, now, now + 3_600_000, ExternalEntitlementApi.Source), now + 86_400_000);
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public async Task Plans_pay_poll_and_a_burst_of_orders_is_rate_limited()
+    {
+        var window = await OpenAsync(2);
+        var premium = window.Premium;
+        await Ui.Until(() => premium.CatalogAvailable && premium.Plans.Count == 3 && premium.Channels.Count == 2);
+        Assert.Equal("sub_yearly", premium.SelectedPlan!.ProductId);
+
+        await premium.PaySelectedCmd.Execute();
+        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(TestSetup.ConfigDir, "guiLogs")).Single());
+        Assert.Matches(@"Start https://127\.0\.0\.1:18611/pay/SR\d{8}[A-Z2-9]{10}", log);
+        await Ui.Until(() => premium.OrderText == string.Format(SR.OrderFailed, SR.ErrorText("signed_verification_unavailable")));
+
+        await premium.PaySelectedCmd.Execute();
+        await premium.PaySelectedCmd.Execute();
+        Assert.StartsWith(string.Format(SR.OrderRateLimited, 1)[..10], premium.OrderText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Redeem_status_codes_and_the_purchase_email_flow()
+    {
+        var window = await OpenAsync(2);
+        var premium = window.Premium;
+
+        await premium.RedeemCmd.Execute();
+        Assert.DoesNotContain(SR.ErrorText("invalid_code"), Notices(window));
+        premium.RedeemCode = "ABCD-EFGH-2345-6789";
+        await premium.RedeemCmd.Execute();
+        await Ui.Until(() => Notices(window).Contains(SR.ErrorText("invalid_code")));
+
+        await premium.RefreshCmd.Execute();
+        Assert.Equal(SR.NotMember, premium.StatusText);
+        await premium.LoadCodesCmd.Execute();
+        await Ui.Until(() => premium.CodesEmpty);
+
+        var account = new ExternalAccountWindow();
+        account.Show(window);
+        Ui.Click(ButtonWith(account, SR.AccountBind));
+        Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountEmail).Text = "window@mail.test";
+        Ui.Click(ButtonWith(account, SR.AccountSend));
+        await Ui.Until(() => backend.Output.Any(l => l.StartsWith("mail to window@mail.test")));
+        Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountOtp).Text = backend.CodeFor("window@mail.test");
+        Ui.Click(ButtonWith(account, SR.AccountVerify));
+        await Ui.Until(() => account.GetVisualDescendantsText().Contains(string.Format(SR.AccountBound, "window@mail.test")));
+
+        Ui.Click(ButtonWith(account, SR.AccountLogout));
+        await Ui.Until(() => account.GetVisualDescendantsText().Contains(SR.AccountUnbound));
+        account.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_rows_change_what_they_say()
+    {
+        var window = await OpenAsync(3);
+        var settings = window.Settings;
+        var config = AppManager.Instance.Config;
+
+        settings.SystemProxyOn = true;
+        await Ui.Settle();
+        Assert.NotNull(SysProxyHandler.SystemProxy);
+        settings.SystemProxyOn = false;
+        await Ui.Settle();
+        Assert.Null(SysProxyHandler.SystemProxy);
+        settings.EnableTun = true;
+        await Ui.Settle();
+        Assert.True(SysProxyHandler.TunActive);
+        settings.EnableTun = false;
+        await Ui.Settle();
+        Assert.False(SysProxyHandler.TunActive);
+
+        settings.AutoRun = true;
+        var autostart = Path.Combine(TestSetup.ConfigDir, "xdg", "autostart");
+        await Ui.Until(() => Directory.Exists(autostart) && Directory.GetFiles(autostart).Length == 1);
+        settings.AutoRun = false;
+        await Ui.Until(() => Directory.GetFiles(autostart).Length == 0);
+        settings.HideToTray = true;
+        await Ui.Until(() => config.UiItem.Hide2TrayWhenClose);
+        settings.HideToTray = false;
+
+        settings.StatusBar.SelectedRouting = settings.StatusBar.RoutingItems.First(r => r.Id == "global");
+        Assert.Equal("global", config.RoutingBasicItem.RoutingIndexId);
+        settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyDay);
+        Assert.Equal(FreeNodeService.FrequencyDay, FreeNodeService.Frequency);
+        settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyManual);
+
+        settings.Theme.CurrentTheme = "Dark";
+        Assert.Equal(ThemeVariant.Dark, Application.Current!.RequestedThemeVariant);
+        settings.Theme.CurrentTheme = "FollowSystem";
+        settings.Theme.CurrentFontSize = 18;
+        await Ui.Until(() => window.FontSize == 18);
+        settings.Theme.CurrentFontSize = 14;
+        settings.Theme.CurrentLanguage = "zh-Hans";
+        Assert.Equal("zh-Hans", config.UiItem.CurrentLanguage);
+        settings.Theme.CurrentLanguage = "";
+
+        Ui.Find<Expander>(window, "expLogs").IsExpanded = true;
+        ServiceLib.Common.Logging.SaveLog("settings test line");
+        await Ui.Until(() => window.GetVisualDescendantsOfType<TextBox>().FirstOrDefault(t => t.Name == "txtLog")?.Text?.Contains("settings test line") == true);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Advanced_buttons_do_their_work_or_say_they_are_not_part_of_this_program()
+    {
+        var window = await OpenAsync(3);
+        var settings = window.Settings;
+
+        await settings.OptionSettingCmd.Execute();
+        await settings.CheckCoreUpdateCmd.Execute();
+        await Ui.Until(() => Notices(window).Contains("Options: this dialog") && Notices(window).Contains("Core update: this dialog"));
+        await settings.PresetRussiaCmd.Execute();
+        Assert.Equal("russia", AppManager.Instance.Config.RoutingBasicItem.RoutingIndexId);
+        await settings.PresetDefaultCmd.Execute();
+        Assert.Equal("bypass-lan", AppManager.Instance.Config.RoutingBasicItem.RoutingIndexId);
+
+        var local = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!.First();
+        await ProfileExManager.Instance.SetTestDelay(local, 42);
+        await settings.ClearStatsCmd.Execute();
+        Assert.Empty(await ProfileExManager.Instance.GetProfileExs());
+
+        await Obvora.Tests.Desktop.Ui.SetClipboard(window, Links.Trojan("From clipboard", 18623));
+        await settings.ImportClipboardCmd.Execute();
+        Assert.Contains(await AppManager.Instance.ProfileItems(AppManager.Instance.Config.SubIndexId) ?? [], p => p.Remarks == "From clipboard");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Member_features_stay_locked_and_work_behind_the_lock()
+    {
+        var window = await OpenAsync(3);
+        var settings = window.Settings;
+        var split = window.GetVisualDescendantsOfType<AppSplitPanel>().Single();
+        Assert.False(Ui.Find<ComboBox>(split, "cmbAppSplitMode").IsEffectivelyEnabled);
+        Assert.False(Ui.Find<ToggleSwitch>(window, "togSecureBrowsing").IsEnabled);
+        settings.AutoSwitch = true;
+        Assert.False(AutoSwitchService.Enabled);
+
+        try
+        {
+            await Entitle();
+            await Ui.Until(() => settings.IsEntitled && Ui.Find<ComboBox>(split, "cmbAppSplitMode").IsEffectivelyEnabled);
+
+            // Per-app proxy: the chosen app's rule reaches the running core.
+            var servers = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!;
+            await window.Main.ProfilesViewModel.SetDefaultServer(servers.First(p => p.Remarks == "Local VMess").IndexId);
+            await window.Main.Reload();
+            AppSplit.Entries = [new() { Name = "curl", Path = "/usr/bin/curl" }];
+            Ui.Find<ComboBox>(split, "cmbAppSplitMode").SelectedIndex = 1;
+            await Ui.Until(() => File.ReadAllText(Path.Combine(TestSetup.ConfigDir, "config.json")).Contains("/usr/bin/curl") && !ProductCoreConfig.IsStale);
+
+            AppSplit.Mode = AppSplit.ModeOff;
+            AppSplit.Entries = [];
+
+            // Secure browsing off takes its rule out of the running core.
+            settings.SecureBrowsing = false;
+            await Ui.Until(() => !File.ReadAllText(Path.Combine(TestSetup.ConfigDir, "config.json")).Contains(Obvora.Core.Security.SecureBrowsing.SinkholeTag));
+            settings.SecureBrowsing = true;
+
+            // Auto-switch: a failing server makes way for the next one that works.
+            settings.AutoSwitch = true;
+            Assert.True(AutoSwitchService.Enabled);
+            await ConfigHandler.AddBatchServers(AppManager.Instance.Config, Links.Trojan("Broken", 18623), ProfileAccessPolicy.FreeSubId, false);
+            var broken = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!.Single(p => p.Remarks == "Broken");
+            AppManager.Instance.Config.SpeedTestItem.SpeedPingTestUrl = ServiceLib.Global.SpeedPingTestUrl;
+            await window.Main.ProfilesViewModel.SetDefaultServer(broken.IndexId);
+            await Ui.Until(() => CoreManager.Instance.IsRunningFor(broken.IndexId) && window.Main.BlReloadEnabled);
+            await StatusBarViewModel.Instance.TestServerAvailability();
+            await Ui.Until(() => CoreManager.Instance.RunningProfile is { } running && running.IndexId != broken.IndexId
+                && Notices(window).Contains(string.Format(SR.AutoSwitchTrying, "").TrimEnd()), 60,
+                () => $"{CoreManager.Instance.RunningProfile?.Remarks} | {StatusBarViewModel.Instance.RunningInfoDisplay} | {Notices(window)} | {AutoSwitchService.Enabled} {EntitlementStore.IsEntitled()}");
+        }
+        finally
+        {
+            AutoSwitchService.Enabled = false;
+            AppSplit.Mode = AppSplit.ModeOff;
+            AppSplit.Entries = [];
+            EntitlementStore.Clear();
+            await CoreManager.Instance.CoreStop();
+        }
+        window.Close();
+    }
+
+    private static Button ButtonWith(Visual root, string text) =>
+        root.GetVisualDescendantsOfType<Button>().First(b => Equals(b.Content, text) && b.IsEffectivelyVisible);
+}
