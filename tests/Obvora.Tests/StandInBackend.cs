@@ -38,7 +38,7 @@ public sealed partial class StandInBackend : IDisposable
         }
     }
 
-    private static bool Listening(int port)
+    internal static bool Listening(int port)
     {
         try
         {

@@ -34,7 +34,7 @@ public sealed class ProxyCoreTests : IDisposable
         File.WriteAllText(file, "{\"inbounds\":[{\"port\":" + _remotePort + ",\"listen\":\"127.0.0.1\",\"protocol\":\"vmess\",\"settings\":{\"clients\":[{\"id\":\"" + Links.Uuid
             + "\",\"alterId\":0}]}}],\"outbounds\":[{\"protocol\":\"freedom\"}]}");
         _remote = Process.Start(new ProcessStartInfo("v2ray", ["-config", file]) { RedirectStandardOutput = true })!;
-        for (var i = 0; i < 50 && !Listening(_remotePort); i++)
+        for (var i = 0; i < 50 && !StandInBackend.Listening(_remotePort); i++)
         {
             Thread.Sleep(100);
         }
@@ -54,19 +54,6 @@ public sealed class ProxyCoreTests : IDisposable
             {
                 return;
             }
-        }
-    }
-
-    private static bool Listening(int port)
-    {
-        try
-        {
-            using var client = new TcpClient("127.0.0.1", port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
         }
     }
 
@@ -90,7 +77,7 @@ public sealed class ProxyCoreTests : IDisposable
         var config = AppManager.Instance.Config;
         config.Inbound[0].LocalPort = FreePort();
         config.SpeedTestItem.SpeedPingTestUrl = _siteUrl;
-        config.RoutingBasicItem.RoutingIndexId = "global";
+        StatusBarViewModel.Instance.SelectedRouting = StatusBarViewModel.Instance.RoutingItems.First(r => r.Id == "global");
         Assert.Equal(1, await ConfigHandler.AddBatchServers(config, Links.Vmess("Remote", _remotePort), "core-test", true));
         var server = (await AppManager.Instance.ProfileItems("core-test"))!.Single();
         config.IndexId = server.IndexId;

@@ -95,7 +95,7 @@ public class HomeAndServersTests
         var window = await OpenAsync();
         var config = AppManager.Instance.Config;
         config.SpeedTestItem.SpeedPingTestUrl = Global.SpeedPingTestUrl;
-        config.RoutingBasicItem.RoutingIndexId = "bypass-lan";
+        StatusBarViewModel.Instance.SelectedRouting = StatusBarViewModel.Instance.RoutingItems.First(r => r.Id == "bypass-lan");
         var home = window.Home;
         var local = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!.First(p => p.Remarks == "Local VMess");
         Assert.True(await window.Main.ProfilesViewModel.SetDefaultServer(local.IndexId));

@@ -118,8 +118,9 @@ public class PremiumAndSettingsTests(StandInBackend backend)
         await Ui.Until(() => config.UiItem.Hide2TrayWhenClose);
         settings.HideToTray = false;
 
-        settings.StatusBar.SelectedRouting = settings.StatusBar.RoutingItems.First(r => r.Id == "global");
-        Assert.Equal("global", config.RoutingBasicItem.RoutingIndexId);
+        var routing = settings.StatusBar.RoutingItems.First(r => r.Id != settings.StatusBar.SelectedRouting.Id);
+        settings.StatusBar.SelectedRouting = routing;
+        Assert.Equal(routing.Id, config.RoutingBasicItem.RoutingIndexId);
         settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyDay);
         Assert.Equal(FreeNodeService.FrequencyDay, FreeNodeService.Frequency);
         settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyManual);
