@@ -79,7 +79,7 @@ public class StandInBackendTests(StandInBackend backend)
     }
 
     [AvaloniaFact]
-    public async Task Policy_and_promo_documents_are_fetched_and_stored()
+    public async Task Policy_promo_and_notice_documents_are_fetched_and_stored()
     {
         await FreeUserPolicyService.Instance.RefreshAsync(force: true, Ct);
         Assert.Equal((3, 1), (FreeUserPolicyService.Instance.Current.FreeServerLimit, FreeUserPolicyService.Instance.Current.FreeSkipFastest));
@@ -87,6 +87,10 @@ public class StandInBackendTests(StandInBackend backend)
         Assert.True(await PromoService.Instance.RefreshAsync(force: true, Ct));
         Assert.Equal("Go Premium", Assert.Single(PromoService.Instance.Current(PromoPolicy.PlacementHome, "en")).Title);
         Assert.Contains("connect-card", CoreStore.Instance.Get("promo_document_json"));
+
+        await Obvora.Core.Notices.DesktopNoticeService.Instance.RefreshAsync(Ct);
+        Assert.Contains("standin-welcome", CoreStore.Instance.Get("desktop_notices_shown"));
+        Assert.Equal(0, await Obvora.Core.Notices.DesktopNoticeService.Instance.RefreshAsync(Ct));
     }
 
     [AvaloniaFact]
