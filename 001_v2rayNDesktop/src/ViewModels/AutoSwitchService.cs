@@ -5,6 +5,7 @@ using Obvora.Core.Storage;
 using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Common;
 
@@ -21,7 +22,7 @@ public sealed class AutoSwitchService
 
     private readonly MainWindowViewModel _main;
     private readonly Dictionary<string, ServerSelectionPolicy.FailureInfo> _failures = [];
-    private bool _switching;
+    private static bool _switching;
 
     /// <summary>Off unless the user turned it on.</summary>
     public static bool Enabled
@@ -33,12 +34,17 @@ public sealed class AutoSwitchService
     public AutoSwitchService(MainWindowViewModel main)
     {
         _main = main;
-        StatusBarViewModel.Instance.AvailabilityTested.Listen(delay => Dispatcher.UIThread.Post(async () => await OnTestedAsync(delay)));
+        // The server is taken when the test reports, before any restart can change what runs.
+        StatusBarViewModel.Instance.AvailabilityTested.Listen(delay =>
+        {
+            var tested = CoreManager.Instance.RunningProfile;
+            Dispatcher.UIThread.Post(async () => await OnTestedAsync(delay, tested));
+        });
     }
 
-    private async Task OnTestedAsync(int delay)
+    private async Task OnTestedAsync(int delay, ProfileItem? original)
     {
-        if (delay > 0 || _switching || !Enabled || !EntitlementStore.IsEntitled() || CoreManager.Instance.RunningProfile is not { } original)
+        if (delay > 0 || _switching || !Enabled || !EntitlementStore.IsEntitled() || original is null)
         {
             return;
         }

@@ -6,8 +6,6 @@ public static class ManagedConfigFiles
 	/// <summary>Languages that have their own list; any other language reads the English one.</summary>
 	private static readonly string[] Languages = ["zh", "en", "es", "de", "fr", "ja", "pt", "ru"];
 
-	public const string PremiumPath = "ecfg6_premium";
-
 	/// <summary>"zh-Hant" gives "zh", "pt-BR" gives "pt"; unknown or empty gives "en".</summary>
 	public static string NormalizeLanguage(string? language)
 	{

@@ -5,8 +5,6 @@ namespace ServiceLib.Common;
 
 public static class Extension
 {
-    public static bool IsNullOrEmpty([NotNullWhen(false)] this string? value) => string.IsNullOrWhiteSpace(value);
-
     public static bool IsNotEmpty([NotNullWhen(true)] this string? value) => !string.IsNullOrWhiteSpace(value);
 
     /// <summary>Types made of other profiles or a whole core config, which a plain server test cannot take.</summary>

@@ -21,15 +21,6 @@ public sealed class MsgViewModel : ReactiveObject
         private set => this.RaiseAndSetIfChanged(ref _text, value);
     }
 
-    public void Clear()
-    {
-        lock (_lines)
-        {
-            _lines.Clear();
-        }
-        Text = "";
-    }
-
     private void Append(string line)
     {
         string text;

@@ -14,7 +14,7 @@ public sealed class ProfilesViewModel : MyReactiveObject
 {
     private SubItem? _selectedSub;
 
-    /// <summary>The selected server changed while the core runs: the main model restarts it.</summary>
+    /// <summary>A server was chosen while the core runs: the main model restarts it.</summary>
     public EventChannel<RxVoid> ReloadRequested { get; } = new();
 
     public BulkObservableCollection<SubItem> SubItems { get; } = [];
@@ -78,10 +78,6 @@ public sealed class ProfilesViewModel : MyReactiveObject
         foreach (var item in ProfileItems)
         {
             item.IsActive = item.IndexId == indexId;
-        }
-        if (CoreManager.Instance.IsRunning)
-        {
-            ReloadRequested.Publish();
         }
         return true;
     }

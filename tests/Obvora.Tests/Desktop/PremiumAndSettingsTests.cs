@@ -205,11 +205,19 @@ public class PremiumAndSettingsTests(StandInBackend backend)
             var broken = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!.Single(p => p.Remarks == "Broken");
             AppManager.Instance.Config.SpeedTestItem.SpeedPingTestUrl = ServiceLib.Global.SpeedPingTestUrl;
             await window.Main.ProfilesViewModel.SetDefaultServer(broken.IndexId);
-            await Ui.Until(() => CoreManager.Instance.IsRunningFor(broken.IndexId) && window.Main.BlReloadEnabled);
-            await StatusBarViewModel.Instance.TestServerAvailability();
-            await Ui.Until(() => CoreManager.Instance.RunningProfile is { } running && running.IndexId != broken.IndexId
-                && Notices(window).Contains(string.Format(SR.AutoSwitchTrying, "").TrimEnd()), 60,
-                () => $"{CoreManager.Instance.RunningProfile?.Remarks} | {StatusBarViewModel.Instance.RunningInfoDisplay} | {Notices(window)} | {AutoSwitchService.Enabled} {EntitlementStore.IsEntitled()}");
+            await window.Main.Reload();
+            // A window of another test may restart the core under a test; the failing test is made again then.
+            bool Switched() => CoreManager.Instance.RunningProfile is { } running && running.IndexId != broken.IndexId
+                && Notices(window).Contains(string.Format(SR.AutoSwitchTrying, "").TrimEnd());
+            for (var i = 0; i < 5 && !Switched(); i++)
+            {
+                await StatusBarViewModel.Instance.TestServerAvailability();
+                for (var wait = 0; wait < 100 && !Switched(); wait++)
+                {
+                    await Task.Delay(100);
+                }
+            }
+            Assert.True(Switched(), $"{CoreManager.Instance.RunningProfile?.Remarks} | {StatusBarViewModel.Instance.RunningInfoDisplay} | {Notices(window)}");
         }
         finally
         {

@@ -57,13 +57,11 @@ public static class FmtHandler
             AlterId = int.TryParse(Get("aid"), out var aid) ? aid : 0,
             Security = Get("scy") is { Length: > 0 } scy ? scy : "auto",
             Network = Get("net") is { Length: > 0 } net ? net : "tcp",
-            HeaderType = Get("type"),
             RequestHost = Get("host"),
             Path = Get("path"),
             StreamSecurity = Get("tls"),
             Sni = Get("sni"),
             Alpn = Get("alpn"),
-            Fingerprint = Get("fp"),
         };
     }
 
@@ -81,18 +79,13 @@ public static class FmtHandler
             Id = Uri.UnescapeDataString(uri.UserInfo),
             Security = query["encryption"] ?? (type == EConfigType.VLESS ? "none" : ""),
             Network = query["type"] ?? "tcp",
-            HeaderType = query["headerType"] ?? "",
             RequestHost = query["host"] ?? "",
             Path = query["path"] ?? query["serviceName"] ?? "",
             StreamSecurity = query["security"] ?? (type == EConfigType.Trojan ? "tls" : ""),
             Sni = query["sni"] ?? query["peer"] ?? "",
             Alpn = query["alpn"] ?? "",
-            Fingerprint = query["fp"] ?? "",
             Flow = query["flow"] ?? "",
-            PublicKey = query["pbk"] ?? query["publickey"] ?? "",
-            ShortId = query["sid"] ?? query["reserved"] ?? "",
             AllowInsecure = query["insecure"] ?? query["allowInsecure"] ?? "",
-            Extra = query["address"] ?? query["obfs-password"] ?? "",
         };
         return profile;
     }

@@ -51,7 +51,6 @@ public class RoutingBasicItem
 
 public class InItem
 {
-    public string Protocol { get; set; } = "socks";
     public int LocalPort { get; set; } = 10808;
     public bool AllowLANConn { get; set; }
 }

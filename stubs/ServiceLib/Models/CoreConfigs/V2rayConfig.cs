@@ -49,7 +49,6 @@ public class Outboundsettings4Ray
     public List<VnextItem4Ray>? vnext { get; set; }
     public List<ServersItem4Ray>? servers { get; set; }
     public string? redirect { get; set; }
-    public object? response { get; set; }
 }
 
 public class VnextItem4Ray

@@ -10,7 +10,6 @@ public class ProfileItem
     [PrimaryKey]
     public string IndexId { get; set; } = "";
     public EConfigType ConfigType { get; set; } = EConfigType.VMess;
-    public int ConfigVersion { get; set; } = 2;
     public string Address { get; set; } = "";
     public int Port { get; set; }
     public string Id { get; set; } = "";
@@ -18,7 +17,6 @@ public class ProfileItem
     public string Security { get; set; } = "";
     public string Network { get; set; } = "";
     public string Remarks { get; set; } = "";
-    public string HeaderType { get; set; } = "";
     public string RequestHost { get; set; } = "";
     public string Path { get; set; } = "";
     public string StreamSecurity { get; set; } = "";
@@ -28,10 +26,6 @@ public class ProfileItem
     public string Flow { get; set; } = "";
     public string Sni { get; set; } = "";
     public string Alpn { get; set; } = "";
-    public string Fingerprint { get; set; } = "";
-    public string PublicKey { get; set; } = "";
-    public string ShortId { get; set; } = "";
-    public string Extra { get; set; } = "";
     public int Sort { get; set; }
 
     /// <summary>The server as the status bar shows it: remarks and host.</summary>
