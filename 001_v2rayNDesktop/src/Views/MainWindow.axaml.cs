@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using Obvora.Core.Entitlement;
+using Obvora.Core.Nodes;
 using Obvora.Core.Policy;
 using Obvora.Core.Promo;
 using Obvora.Core.Update;
@@ -12,6 +13,7 @@ using ServiceLib.Common;
 using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Common;
 using v2rayN.Desktop.ViewModels;
@@ -44,7 +46,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         var log = new MsgViewModel();
-        Main = new MainWindowViewModel { ClipboardReader = () => AvaUtils.GetClipboardData(this) };
+        Main = new MainWindowViewModel { ClipboardReader = () => AvaUtils.GetClipboardData(this), LinkImporter = AddNodeLinksAsync };
         Home = new HomeViewModel(Main);
         Premium = new PremiumViewModel();
         Settings = new SettingsViewModel(Main, Home);
@@ -145,24 +147,32 @@ public partial class MainWindow : Window
         await Home.ToggleConnectCmd.Execute();
     }
 
-    /// <summary>Imports pasted links into the selected group and refreshes the list; returns how many were imported.</summary>
+    /// <summary>Imports pasted links into the user's own group and shows that group; returns how many were imported.</summary>
     public async Task<int> AddNodeLinksAsync(string links)
     {
         var profiles = Main.ProfilesViewModel;
         await profiles.RefreshSubscriptions();
-        if (profiles.SelectedSub is null)
+        if (UserGroup(profiles) is null)
         {
             await ConfigHandler.AddSubItem(AppManager.Instance.Config, new() { Remarks = SR.Servers });
             await profiles.RefreshSubscriptions();
         }
-        var imported = await ConfigHandler.AddBatchServers(AppManager.Instance.Config, links, profiles.SelectedSub!.Id, false);
+        var group = UserGroup(profiles)!;
+        var imported = await ConfigHandler.AddBatchServers(AppManager.Instance.Config, links, group.Id, false);
+        profiles.SelectedSub = group;
         await profiles.RefreshServers();
         return imported;
     }
 
+    /// <summary>The selected group, else the first, that no refresh replaces.</summary>
+    private static SubItem? UserGroup(ProfilesViewModel profiles) =>
+        profiles.SelectedSub is { } selected && !ProfileAccessPolicy.IsManagedSubscription(selected.Id)
+            ? selected
+            : profiles.SubItems.FirstOrDefault(s => !ProfileAccessPolicy.IsManagedSubscription(s.Id));
+
     private async Task RefreshGroupAsync()
     {
-        if (Main.ProfilesViewModel.SelectedSub?.Id == Obvora.Core.Nodes.ProfileAccessPolicy.FreeSubId)
+        if (Main.ProfilesViewModel.SelectedSub?.Id == ProfileAccessPolicy.FreeSubId)
         {
             await Home.RefreshFreeServersAsync(true);
         }

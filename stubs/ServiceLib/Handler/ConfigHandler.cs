@@ -89,6 +89,7 @@ public static class ConfigHandler
         }
 
         var existing = await AppManager.Instance.ProfileItems(subid) ?? [];
+        var active = isSub ? existing.FirstOrDefault(p => p.IndexId == config.IndexId) : null;
         var sort = 0;
         if (isSub)
         {
@@ -107,6 +108,14 @@ public static class ConfigHandler
             profile.Sort = sort++;
         }
         await SQLiteHelper.Instance.InsertAllAsync(profiles);
+        // The selection stays on the re-imported copy of the same server.
+        var kept = active is null ? null
+            : profiles.FirstOrDefault(p => p.Address == active.Address && p.Port == active.Port && p.Remarks == active.Remarks);
+        if (kept is not null)
+        {
+            config.IndexId = kept.IndexId;
+            await SaveConfig(config);
+        }
         return profiles.Count;
     }
 

@@ -64,6 +64,9 @@ public sealed class MainWindowViewModel : MyReactiveObject
     /// <summary>Reads the clipboard text; the window hands it in.</summary>
     public Func<Task<string?>>? ClipboardReader { get; set; }
 
+    /// <summary>Imports share links into the group the window keeps for servers the user adds; the window hands it in.</summary>
+    public Func<string, Task<int>>? LinkImporter { get; set; }
+
     public bool BlReloadEnabled
     {
         get => _blReloadEnabled;
@@ -108,12 +111,11 @@ public sealed class MainWindowViewModel : MyReactiveObject
         NoticeManager.Instance.Enqueue("Server statistics cleared");
     }
 
-    /// <summary>Imports the share links on the clipboard into the selected group.</summary>
+    /// <summary>Imports the share links on the clipboard through the window's importer.</summary>
     private async Task AddServerViaClipboardAsync()
     {
         var text = ClipboardReader is null ? null : await ClipboardReader();
-        var count = string.IsNullOrWhiteSpace(text) ? 0 : await ConfigHandler.AddBatchServers(_config, text, _config.SubIndexId, false);
-        await ProfilesViewModel.RefreshServers();
+        var count = string.IsNullOrWhiteSpace(text) || LinkImporter is null ? 0 : await LinkImporter(text);
         NoticeManager.Instance.Enqueue(count > 0 ? $"Imported {count} servers from the clipboard" : Resx.ResUI.OperationFailed);
     }
 

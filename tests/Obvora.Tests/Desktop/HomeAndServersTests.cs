@@ -45,12 +45,14 @@ public class HomeAndServersTests
     }
 
     [AvaloniaFact]
-    public async Task Servers_page_selects_a_server_and_refuses_a_member_only_one()
+    public async Task Servers_page_selects_a_server_keeps_it_across_a_refresh_and_refuses_a_member_only_one()
     {
         var window = await OpenAsync();
         var config = AppManager.Instance.Config;
         await ConfigHandler.AddBatchServers(config, Links.ProtectedVless("VIP", 18622), ProfileAccessPolicy.FreeSubId, false);
         window.FindControl<TabControl>("tabPages")!.SelectedIndex = 1;
+        await Ui.Settle();
+        Ui.Find<ComboBox>(window, "cmbGroups").SelectedItem = window.Main.ProfilesViewModel.SubItems.First(s => s.Id == ProfileAccessPolicy.FreeSubId);
         var list = await ServerListAsync(window, 5);
 
         var trojan = list.Items.Cast<ProfileItemModel>().First(p => p.Remarks == "Local Trojan");
@@ -62,15 +64,19 @@ public class HomeAndServersTests
         await Ui.Until(() => Notices(window).Contains(SR.PremiumRequired));
         Assert.Equal(trojan.IndexId, config.IndexId);
         await SQLiteHelper.Instance.DeleteAsync((await AppManager.Instance.GetProfileItem(vip.IndexId))!);
+
+        await RefreshFreeAsync(window, () => Ui.Click(Ui.Find<Button>(window, "btnRefreshGroup")));
+        var active = list.Items.Cast<ProfileItemModel>().Single(p => p.IsActive);
+        Assert.Equal("Local Trojan", active.Remarks);
+        Assert.Equal(active.IndexId, config.IndexId);
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task Pasted_links_are_added_to_the_selected_group_and_bad_input_is_explained()
+    public async Task Pasted_links_go_to_a_group_the_refresh_keeps_and_bad_input_is_explained()
     {
         var window = await OpenAsync();
         window.FindControl<TabControl>("tabPages")!.SelectedIndex = 1;
-        var before = (await ServerListAsync(window, 4)).ItemCount;
         var dialog = new AddNodeWindow(window.AddNodeLinksAsync);
         dialog.Show(window);
         var box = Ui.Find<TextBox>(dialog, "nodeLinks");
@@ -85,7 +91,11 @@ public class HomeAndServersTests
         box.Text = Links.Trojan("Mine A", 18623) + "\n" + Links.Vmess("Mine B", 18621);
         Ui.Click(add);
         await Ui.Until(() => Notices(window).Contains(string.Format(SR.NodeLinksImported, 2)));
-        Assert.Equal(before + 2, Ui.Find<ListBox>(window, "lstServers").ItemCount);
+        await RefreshFreeAsync(window, () => _ = window.Home.RefreshFreeServersAsync(true));
+        Assert.False(ProfileAccessPolicy.IsManagedSubscription(window.Main.ProfilesViewModel.SelectedSub!.Id));
+        var shown = Ui.Find<ListBox>(window, "lstServers").Items.Cast<ProfileItemModel>().Select(p => p.Remarks).ToList();
+        Assert.Contains("Mine A", shown);
+        Assert.Contains("Mine B", shown);
         window.Close();
     }
 
@@ -150,6 +160,15 @@ public class HomeAndServersTests
             EntitlementStore.Clear();
         }
         window.Close();
+    }
+
+    private static async Task RefreshFreeAsync(MainWindow window, Action refresh)
+    {
+        var last = CoreStore.Instance.GetLong("free_nodes_last_refresh_ms");
+        await Task.Delay(20);
+        refresh();
+        await Ui.Until(() => CoreStore.Instance.GetLong("free_nodes_last_refresh_ms") > last && !window.Home.IsRefreshing);
+        await Ui.Settle();
     }
 
     private static async Task<ListBox> ServerListAsync(MainWindow window, int atLeast)
