@@ -28,6 +28,8 @@ public sealed class AppSecrets
     /// <summary>Comma-separated https base URLs of the Worker API.</summary>
     public string ExternalApiBaseUrls { get; init; } = "";
     public string SubscriptionApiBackupBaseUrl { get; init; } = "";
+    /// <summary>Never read from the file: the program has no key; only code may hand one in.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string SubscriptionBackupSigningPublicKey { get; init; } = "";
     public string Ga4ApiSecret { get; init; } = "";
     public string Ga4MeasurementId { get; init; } = "";

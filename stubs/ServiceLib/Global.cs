@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its global lists (supported protocols, languages) and defaults.
 using ServiceLib.Enums;
 
 namespace ServiceLib;

@@ -140,7 +140,7 @@ internal sealed class Accounts
                     _changes.Remove(Field("changeId")!);
                     _sessions[deviceId] = (change.NewEmail, now + SessionLifetime);
                     orders.Bind(deviceId, change.NewEmail);
-                    return State(_sessions[deviceId], orders.Of(deviceId, change.NewEmail).Count);
+                    return State(_sessions[deviceId], orders.Of(deviceId, change.NewEmail).Count, "obvora-desktop");
                 }
                 default:
                     return Error("unavailable", 400);
@@ -148,9 +148,10 @@ internal sealed class Accounts
         }
     }
 
-    private static IResult State((string Email, DateTimeOffset ExpiresAt)? session, int boundOrders) =>
+    /// <summary>The session's state; a confirmed email change also carries the scope it confirmed.</summary>
+    private static IResult State((string Email, DateTimeOffset ExpiresAt)? session, int boundOrders, string? scopeId = null) =>
         session is { } s
-            ? Results.Json(new { verified = true, email = s.Email, sessionExpiresAtMillis = s.ExpiresAt.ToUnixTimeMilliseconds(), boundOrders, capabilities = Capabilities })
+            ? Results.Json(new { verified = true, email = s.Email, sessionExpiresAtMillis = s.ExpiresAt.ToUnixTimeMilliseconds(), boundOrders, capabilities = Capabilities, scopeId })
             : Results.Json(new { verified = false, sessionExpiresAtMillis = 0L, capabilities = Capabilities });
 
     private static IResult Error(string code, int status, int retryAfterSeconds = 0) =>

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its collection that replaces its whole content at once.
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 

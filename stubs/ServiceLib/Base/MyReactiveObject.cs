@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its base of view models, holding the program's settings.
 using ReactiveUI;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its string and server type extensions.
 using System.Diagnostics.CodeAnalysis;
 using ServiceLib.Enums;
 

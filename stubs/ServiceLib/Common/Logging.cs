@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its log writer.
 namespace ServiceLib.Common;
 
 /// <summary>Writes the program's log, one file a day under the config folder, and hands each line to listeners (the log view).</summary>

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its process starter.
 using System.Diagnostics;
 
 namespace ServiceLib.Common;

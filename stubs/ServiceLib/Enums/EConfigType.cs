@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its server protocol types.
 namespace ServiceLib.Enums;
 
 public enum EConfigType

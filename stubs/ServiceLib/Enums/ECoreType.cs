@@ -1,7 +1,7 @@
+// Stand-in for the outside library ServiceLib: its proxy core types.
 namespace ServiceLib.Enums;
 
 public enum ECoreType
 {
     Xray = 2,
-    v2fly = 3,
 }

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its themes.
 namespace ServiceLib.Enums;
 
 public enum ETheme

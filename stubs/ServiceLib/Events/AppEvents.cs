@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its program-wide events.
 using ReactiveUI.Primitives;
 using ServiceLib.Models.Dto;
 

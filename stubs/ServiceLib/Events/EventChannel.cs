@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its event channel.
 namespace ServiceLib.Events;
 
 /// <summary>A hot event stream: Publish hands the value to every current listener.</summary>

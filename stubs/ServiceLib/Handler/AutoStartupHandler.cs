@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its start-with-the-session handler.
 using ServiceLib.Common;
 using ServiceLib.Models.Configs;
 

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its settings and server import handler.
 using System.Text.Json;
 using ServiceLib.Common;
 using ServiceLib.Handler.Fmt;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its proxy core config builder.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ServiceLib.Enums;

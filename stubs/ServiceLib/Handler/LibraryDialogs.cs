@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its dialogs, which are not part of this program.
 using ServiceLib.Manager;
 
 namespace ServiceLib.Handler;

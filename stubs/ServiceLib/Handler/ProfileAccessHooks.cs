@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its gate over which servers may be used.
 using ServiceLib.Models.Entities;
 
 namespace ServiceLib.Handler;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its system proxy and TUN handler (the operating system part is not changed).
 using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Models.Configs;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its SQLite database.
 using ServiceLib.Common;
 using ServiceLib.Models.Entities;
 using SQLite;

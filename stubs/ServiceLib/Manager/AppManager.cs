@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its settings and stored servers manager.
 using ServiceLib.Handler;
 using ServiceLib.Helper;
 using ServiceLib.Models.Configs;

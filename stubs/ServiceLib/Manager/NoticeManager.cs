@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its user notices.
 namespace ServiceLib.Manager;
 
 /// <summary>Messages for the user; the window shows each one as it arrives.</summary>

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its store of server measurements.
 using ServiceLib.Handler;
 using ServiceLib.Helper;
 using ServiceLib.Models.Entities;

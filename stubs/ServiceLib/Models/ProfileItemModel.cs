@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its server list row model.
 using ServiceLib.Models.Entities;
 
 namespace ServiceLib.Models;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its text resources.
 namespace ServiceLib.Resx;
 
 /// <summary>Texts of the library that the program shows.</summary>

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its main window view model.
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ServiceLib.Base;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its log view model.
 using ReactiveUI;
 using ServiceLib.Common;
 

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its status bar view model.
 using System.Diagnostics;
 using System.Net;
 using ReactiveUI;

@@ -83,6 +83,17 @@ public class PremiumAndSettingsTests(StandInBackend backend)
         Ui.Click(ButtonWith(account, SR.AccountVerify));
         await Ui.Until(() => account.GetVisualDescendantsText().Contains(string.Format(SR.AccountBound, "window@mail.test")));
 
+        Ui.Click(ButtonWith(account, SR.AccountChangeEmail));
+        Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountNewEmail).Text = "second@mail.test";
+        Ui.Click(ButtonWith(account, SR.AccountSend));
+        await Ui.Until(() => backend.Output.Any(l => l.StartsWith("mail to second@mail.test")));
+        Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountOldOtp).Text = backend.CodeFor("window@mail.test");
+        Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountNewOtp).Text = backend.CodeFor("second@mail.test");
+        Ui.Find<CheckBox>(account, c => c.IsEffectivelyVisible).IsChecked = true;
+        Ui.Click(ButtonWith(account, SR.AccountChangeApply));
+        await Ui.Until(() => account.GetVisualDescendantsText().Contains(string.Format(SR.AccountBound, "second@mail.test"))
+            && !account.GetVisualDescendantsOfType<Button>().Any(b => Equals(b.Content, SR.AccountChangeApply) && b.IsEffectivelyVisible));
+
         Ui.Click(ButtonWith(account, SR.AccountLogout));
         await Ui.Until(() => account.GetVisualDescendantsText().Contains(SR.AccountUnbound));
         account.Close();

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its server validator.
 using ServiceLib.Enums;
 using ServiceLib.Models.Entities;
 
@@ -38,7 +39,7 @@ public static class NodeValidator
         {
             return new(false, "Invalid port");
         }
-        if (coreType is ECoreType.Xray or ECoreType.v2fly && !Global.XraySupportConfigType.Contains(profile.ConfigType))
+        if (coreType is ECoreType.Xray && !Global.XraySupportConfigType.Contains(profile.ConfigType))
         {
             return new(false, $"{coreType} does not support {profile.ConfigType}");
         }

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its share link parser.
 using System.Text;
 using System.Text.Json;
 using System.Web;
@@ -168,7 +169,7 @@ public static class FmtHandler
         return (value[..colon].Trim('[', ']'), port);
     }
 
-    public static string Base64Decode(string value)
+    private static string Base64Decode(string value)
     {
         var clean = value.Trim().Replace('-', '+').Replace('_', '/').Replace("\r", "").Replace("\n", "");
         clean = clean.PadRight(clean.Length + (4 - clean.Length % 4) % 4, '=');

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its settings model.
 using ServiceLib.Enums;
 
 namespace ServiceLib.Models.Configs;

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its proxy core config model.
 using System.Text.Json.Serialization;
 
 namespace ServiceLib.Models.CoreConfigs;
@@ -119,7 +120,6 @@ public class Routing4Ray
 public class BalancersItem4Ray
 {
     public string tag { get; set; } = "";
-    public List<string> selector { get; set; } = [];
 }
 
 public class RulesItem4Ray
@@ -130,8 +130,6 @@ public class RulesItem4Ray
     public string? balancerTag { get; set; }
     public List<string>? domain { get; set; }
     public List<string>? ip { get; set; }
-    public string? port { get; set; }
     public string? network { get; set; }
-    public List<string>? protocol { get; set; }
     public List<string>? process { get; set; }
 }

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its traffic speed sample.
 namespace ServiceLib.Models.Dto;
 
 /// <summary>Bytes per second through the proxy outbound since the last sample.</summary>

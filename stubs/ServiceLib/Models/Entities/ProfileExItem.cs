@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its server measurement entity.
 using SQLite;
 
 namespace ServiceLib.Models.Entities;
@@ -9,5 +10,4 @@ public class ProfileExItem
     [PrimaryKey]
     public string IndexId { get; set; } = "";
     public int Delay { get; set; }
-    public int Sort { get; set; }
 }

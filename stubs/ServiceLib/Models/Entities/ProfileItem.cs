@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its server entity.
 using ServiceLib.Enums;
 using SQLite;
 

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its routing entity.
 namespace ServiceLib.Models.Entities;
 
 /// <summary>A routing choice: its rules, in the core's JSON rule format, sent to the outbound their tags name.</summary>

@@ -1,3 +1,4 @@
+// Stand-in for the outside library ServiceLib: its subscription (server group) entity.
 using SQLite;
 
 namespace ServiceLib.Models.Entities;
