@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Obvora.Core.Stats;
 using ServiceLib.Manager;
 using v2rayN.Desktop.Views;
 
@@ -18,8 +19,12 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();
-            // The core is a separate process; it goes with the program.
-            desktop.Exit += (_, _) => CoreManager.Instance.CoreStop().Wait();
+            // The core is a separate process; it goes with the program, and the traffic history is saved.
+            desktop.Exit += (_, _) =>
+            {
+                TrafficHistory.Instance.Save();
+                CoreManager.Instance.CoreStop().Wait();
+            };
         }
         base.OnFrameworkInitializationCompleted();
     }

@@ -8,6 +8,9 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // An unhandled exception is reported before the process ends (silent while GA4 is not configured).
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            Obvora.Core.Telemetry.Ga4Telemetry.Instance.ReportCrash((Exception)e.ExceptionObject, "unhandled");
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 

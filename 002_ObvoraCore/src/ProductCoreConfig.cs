@@ -21,8 +21,8 @@ public static class ProductCoreConfig
 
     public static void Apply(V2rayConfig config)
     {
-        SecureBrowsing.Apply(config);
         AppSplit.Apply(config);
+        SecureBrowsing.Apply(config);
         _applied = State();
     }
 

@@ -193,6 +193,7 @@ public partial class HomeViewModel : MyReactiveObject
             await FreeNodeService.Instance.HideSourceAsync(_config);
             EntitlementCoordinator.Instance.Start(_config);
             PromoService.Instance.Start();
+            PromoStats.Instance.Start();
             DesktopNoticeService.Instance.Start();
             Ga4Telemetry.Instance.Start(_config);
             _ = FreeUserPolicyService.Instance.RefreshAsync();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private const int ForcedUpdateSeconds = 10;
     private static readonly Dictionary<string, string> SettingsDialogs = new()
     {
-        ["checkupdate"] = "Core update", ["backup"] = "Backup and restore", ["uwp"] = "UWP loopback",
+        ["checkupdate"] = SR.UpdateCore, ["backup"] = SR.Backup, ["uwp"] = ServiceLib.Resx.ResUI.TbSettingsSetUWP,
     };
 
     private bool _launchPromoTried;
@@ -98,14 +98,18 @@ public partial class MainWindow : Window
         Listen(Home.ShowServersRequested, _ => tabPages.SelectedItem = tabServers);
         Listen(Home.OpenPremiumRequested, _ => tabPages.SelectedItem = tabPremium);
         Listen(Home.ForcedUpdateReady, plan => _ = ForcedUpdateAsync(plan));
-        PromoCards.PremiumRequested += _ => Dispatcher.UIThread.Post(() => tabPages.SelectedItem = tabPremium);
+        PromoCards.PremiumRequested += source => Dispatcher.UIThread.Post(() =>
+        {
+            PromoStats.Instance.Count(PromoStats.PremiumOpen, source);
+            tabPages.SelectedItem = tabPremium;
+        });
         NoticeManager.Instance.Enqueued += message => Dispatcher.UIThread.Post(() => ShowNotice(message));
         AppEvents.AppExitRequested.Listen(_ => Dispatcher.UIThread.Post(() =>
             (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown()));
         Opened += async (_, _) => await TryLaunchPromoAsync();
     }
 
-    /// <summary>The tray icon that shows the window again or exits; false where the platform has no tray.</summary>
+    /// <summary>Shows the tray icon that shows the window again or exits; false only without a desktop lifetime.</summary>
     private bool ShowTrayIcon()
     {
         if (Application.Current is not { ApplicationLifetime: IClassicDesktopStyleApplicationLifetime desktop } app)

@@ -52,7 +52,7 @@ public partial class PremiumView : ReactiveUserControl<PremiumViewModel>
 
         this.WhenActivated(disposables =>
         {
-            // The XAML binds Plans, Channels, Codes and CopyCodeCmd through DataContext, so it
+            // The XAML binds Plans, Channels, Codes and CopyCmd through DataContext, so it
             // must point at the same view model as the ReactiveUI bindings.
             this.DataContext = ViewModel;
             this.OneWayBind(ViewModel, vm => vm.StatusText, v => v.txtVipDesc.Text).DisposeWith(disposables);

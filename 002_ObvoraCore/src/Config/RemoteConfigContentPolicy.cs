@@ -7,18 +7,16 @@ public sealed record RemoteConfigImport(string Content, int DiscardedLineCount);
 /// <summary>What fetched config content must look like before it is cached or imported.</summary>
 public static class RemoteConfigContentPolicy
 {
-	private const int MaxBodyChars = 1024 * 1024;
-
 	private static readonly string[] ShareSchemes =
 		["vmess://", "vless://", "trojan://", "ss://", "socks://", "http://", "hysteria2://", "hy2://", "wireguard://"];
 
 	/// <summary>
-	/// A body is usable when it is non-blank and not oversized; a managed server list is the
+	/// A body is usable when it is non-blank; a managed server list is the
 	/// encrypted base64 form, so an error page served in its place is refused.
 	/// </summary>
 	public static bool IsValid(string path, string body)
 	{
-		if (string.IsNullOrWhiteSpace(body) || body.Length > MaxBodyChars)
+		if (string.IsNullOrWhiteSpace(body))
 			return false;
 		if (!path.StartsWith("ecfg6", StringComparison.Ordinal))
 			return true;

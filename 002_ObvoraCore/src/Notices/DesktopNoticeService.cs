@@ -22,7 +22,6 @@ public sealed class DesktopNoticeService
     private static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(6);
     private const string NoticesPath = "/v1/desktop/notices";
     private const string ShownKey = "desktop_notices_shown";
-    private const int MaxDocumentBytes = 65536;
     private const int MaxRemembered = 100;
 
     private System.Threading.Timer? _timer;
@@ -46,7 +45,6 @@ public sealed class DesktopNoticeService
                 using var response = await Http.GetAsync(baseUrl + NoticesPath, ct);
                 if (!response.IsSuccessStatusCode) continue;
                 var json = await response.Content.ReadAsStringAsync(ct);
-                if (json.Length > MaxDocumentBytes) continue;
                 using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.TryGetProperty("notices", out var notices) || notices.ValueKind != JsonValueKind.Array) continue;
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Obvora.Core.Entitlement;
 using Obvora.Core.Nodes;
+using Obvora.Core.Promo;
 using Obvora.Core.Storage;
 using ServiceLib;
 using ServiceLib.Handler;
@@ -15,7 +16,7 @@ using v2rayN.Desktop.Views;
 namespace Obvora.Tests.Desktop;
 
 /// <summary>The Home and Servers pages as the window joins them, against the stand-in backend and its remote v2ray.</summary>
-public class HomeAndServersTests
+public class HomeAndServersTests(StandInBackend backend)
 {
     private static async Task<MainWindow> OpenAsync()
     {
@@ -144,9 +145,6 @@ public class HomeAndServersTests
         await Ui.Until(() => tabs.SelectedIndex == 1);
         window.Home.OpenPremiumRequested.Publish();
         await Ui.Until(() => tabs.SelectedIndex == 2);
-        tabs.SelectedIndex = 0;
-        PromoCards.RequestPremium("test");
-        await Ui.Until(() => tabs.SelectedIndex == 2);
 
         var now = EntitlementStore.Now();
         try
@@ -159,6 +157,21 @@ public class HomeAndServersTests
         {
             EntitlementStore.Clear();
         }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_home_promo_card_opens_Premium_and_the_click_and_the_opening_are_counted()
+    {
+        var window = await OpenAsync();
+        var tabs = window.FindControl<TabControl>("tabPages")!;
+        await Ui.Until(() => window.GetVisualDescendantsOfType<Button>().Any(b => Equals(b.Content, "Learn more")));
+
+        Ui.Click(Ui.Find<Button>(window, b => Equals(b.Content, "Learn more")));
+        await Ui.Until(() => tabs.SelectedIndex == 2);
+        await PromoStats.Instance.FlushAsync();
+        await Ui.Until(() => backend.Output.Any(l => l.StartsWith("promo stats:")
+            && l.Contains("\"event\":\"click\",\"key\":\"home:premium-home\"") && l.Contains("\"event\":\"premium_open\",\"key\":\"promo\"")));
         window.Close();
     }
 

@@ -160,7 +160,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
 
         await settings.OptionSettingCmd.Execute();
         await settings.CheckCoreUpdateCmd.Execute();
-        await Ui.Until(() => Notices(window).Contains("Options: this dialog") && Notices(window).Contains("Core update: this dialog"));
+        await Ui.Until(() => Notices(window).Contains("Options: this dialog") && Notices(window).Contains(SR.UpdateCore + ": this dialog"));
         await settings.PresetRussiaCmd.Execute();
         Assert.Equal("russia", AppManager.Instance.Config.RoutingBasicItem.RoutingIndexId);
         await settings.PresetDefaultCmd.Execute();
@@ -200,6 +200,9 @@ public class PremiumAndSettingsTests(StandInBackend backend)
             AppSplit.Entries = [new() { Name = "curl", Path = "/usr/bin/curl" }];
             Ui.Find<ComboBox>(split, "cmbAppSplitMode").SelectedIndex = 1;
             await Ui.Until(() => File.ReadAllText(Path.Combine(TestSetup.ConfigDir, "config.json")).Contains("/usr/bin/curl") && !ProductCoreConfig.IsStale);
+            // Secure browsing's block rule stays the first rule, ahead of the per-app rules.
+            var rules = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(TestSetup.ConfigDir, "config.json")))!["routing"]!["rules"]!;
+            Assert.Equal(Obvora.Core.Security.SecureBrowsing.SinkholeTag, (string?)rules[0]!["outboundTag"]);
 
             AppSplit.Mode = AppSplit.ModeOff;
             AppSplit.Entries = [];
