@@ -27,7 +27,7 @@ public sealed class MainWindowViewModel : MyReactiveObject
                 _ = Reload();
             }
         });
-        StatusBarViewModel.Instance.RefreshRunningServer();
+        _ = StatusBarViewModel.Instance.RefreshRunningServer();
 
         OptionSettingCmd = Dialog("Options");
         RoutingSettingCmd = Dialog("Routing settings");
@@ -90,7 +90,7 @@ public sealed class MainWindowViewModel : MyReactiveObject
         }
         finally
         {
-            StatusBarViewModel.Instance.RefreshRunningServer();
+            await StatusBarViewModel.Instance.RefreshRunningServer();
             BlReloadEnabled = true;
             _reloadGate.Release();
         }

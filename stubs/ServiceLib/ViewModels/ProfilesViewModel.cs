@@ -80,6 +80,7 @@ public sealed class ProfilesViewModel : MyReactiveObject
         {
             item.IsActive = item.IndexId == indexId;
         }
+        await StatusBarViewModel.Instance.RefreshRunningServer();
         return true;
     }
 }

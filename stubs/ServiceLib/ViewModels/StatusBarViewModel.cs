@@ -112,10 +112,11 @@ public sealed class StatusBarViewModel : MyReactiveObject
         private set => this.RaiseAndSetIfChanged(ref _runningInfoDisplay, value);
     }
 
-    /// <summary>Shows the running server, or asks to check the settings when none runs.</summary>
-    public void RefreshRunningServer()
+    /// <summary>Shows the running server, else the selected one, or asks to check the settings when no server is usable.</summary>
+    public async Task RefreshRunningServer()
     {
-        RunningServerDisplay = CoreManager.Instance.RunningProfile?.GetSummary() ?? ResUI.CheckServerSettings;
+        var server = CoreManager.Instance.RunningProfile ?? await ConfigHandler.GetDefaultServer(_config);
+        RunningServerDisplay = server?.GetSummary() ?? ResUI.CheckServerSettings;
         if (!CoreManager.Instance.IsRunning)
         {
             RunningInfoDisplay = "";

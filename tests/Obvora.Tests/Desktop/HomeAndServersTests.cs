@@ -70,6 +70,7 @@ public class HomeAndServersTests(StandInBackend backend)
         var active = list.Items.Cast<ProfileItemModel>().Single(p => p.IsActive);
         Assert.Equal("Local Trojan", active.Remarks);
         Assert.Equal(active.IndexId, config.IndexId);
+        await Ui.Until(() => window.Home.CurrentServerText.Contains("Local Trojan"));
         window.Close();
     }
 
