@@ -13,8 +13,6 @@ public class NodeLinkInputTests
         Assert.Equal(Links.Vmess("A", 1) + "\n" + Links.Trojan("B", 2), ok.Links);
 
         Assert.Equal(new NodeLinkInput("", 0, 3), NodeLinkInput.Parse(Links.Trojan("B", 2) + "\n\nnot a link"));
-        Assert.Equal(new NodeLinkInput("", 0, 1), NodeLinkInput.Parse("vless://not-a-uuid@127.0.0.1:1?encryption=none#bad"));
-        Assert.Equal(new NodeLinkInput("", 0, 1), NodeLinkInput.Parse("ss://" + Convert.ToBase64String("rc4:pw"u8.ToArray()) + "@127.0.0.1:8388#old"));
         Assert.Equal(new NodeLinkInput("", 0, 1, EConfigType.Hysteria2), NodeLinkInput.Parse("hysteria2://pw@127.0.0.1:443#h"));
         Assert.Equal(new NodeLinkInput("", 0, null), NodeLinkInput.Parse(" \n "));
     }

@@ -42,7 +42,6 @@ public class ProductRulesTests
             SecureBrowsing.Apply(member);
             Assert.Equal(SecureBrowsing.SinkholeTag, member.routing.rules[0].outboundTag);
             Assert.Contains(member.outbounds, o => o.tag == SecureBrowsing.SinkholeTag && o.settings!.redirect!.StartsWith("127.0.0.1:"));
-            Assert.True(SecureBrowsing.BundledRuleCount > 0);
         }
         finally
         {

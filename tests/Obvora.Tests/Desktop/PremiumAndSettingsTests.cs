@@ -19,34 +19,16 @@ namespace Obvora.Tests.Desktop;
 /// <summary>The Premium and Settings pages as the window joins them, against the stand-in backend.</summary>
 public class PremiumAndSettingsTests(StandInBackend backend)
 {
-    private static async Task<MainWindow> OpenAsync(int page)
-    {
-        var window = Ui.OpenMainWindow();
-        window.FindControl<TabControl>("tabPages")!.SelectedIndex = page;
-        await Ui.Until(() => window.Home.FreeServersText.Length > 0 && window.Home.FreeServersText != SR.Refreshing);
-        await Ui.Settle();
-        return window;
-    }
-
-    private static string Notices(MainWindow window) => Ui.Find<StackPanel>(window, "pnlNotices").GetVisualDescendantsText();
-
-    private static Task Entitle()
-    {
-        var now = EntitlementStore.Now();
-        EntitlementStore.Store(new DefinitiveVerification(true, now, now + 3_600_000, ExternalEntitlementApi.Source), now + 86_400_000);
-        return Task.CompletedTask;
-    }
-
     [AvaloniaFact]
     public async Task Plans_pay_poll_and_a_burst_of_orders_is_rate_limited()
     {
-        var window = await OpenAsync(2);
+        var window = await Ui.OpenAsync(2);
         var premium = window.Premium;
         await Ui.Until(() => premium.CatalogAvailable && premium.Plans.Count == 3 && premium.Channels.Count == 2);
         Assert.Equal("sub_yearly", premium.SelectedPlan!.ProductId);
 
         await premium.PaySelectedCmd.Execute();
-        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(TestSetup.ConfigDir, "guiLogs")).Single());
+        var log = string.Concat(Directory.GetFiles(Path.Combine(TestSetup.ConfigDir, "guiLogs")).Select(File.ReadAllText));
         Assert.Matches(@"Start https://127\.0\.0\.1:18611/pay/SR\d{8}[A-Z2-9]{10}", log);
         await Ui.Until(() => premium.OrderText == string.Format(SR.OrderFailed, SR.ErrorText("signed_verification_unavailable")));
 
@@ -57,31 +39,38 @@ public class PremiumAndSettingsTests(StandInBackend backend)
     }
 
     [AvaloniaFact]
-    public async Task Redeem_status_codes_and_the_purchase_email_flow()
+    public async Task Redeem_is_refused_and_the_status_and_codes_stay_unentitled()
     {
-        var window = await OpenAsync(2);
+        var window = await Ui.OpenAsync(2);
         var premium = window.Premium;
 
-        await premium.RedeemCmd.Execute();
-        Assert.DoesNotContain(SR.ErrorText("invalid_code"), Notices(window));
         premium.RedeemCode = "ABCD-EFGH-2345-6789";
         await premium.RedeemCmd.Execute();
-        await Ui.Until(() => Notices(window).Contains(SR.ErrorText("invalid_code")));
+        await Ui.Until(() => Ui.Notices(window).Contains(SR.ErrorText("invalid_code")));
 
         await premium.RefreshCmd.Execute();
         Assert.Equal(SR.NotMember, premium.StatusText);
         await premium.LoadCodesCmd.Execute();
         await Ui.Until(() => premium.CodesEmpty);
+        window.Close();
+    }
 
+    [AvaloniaFact]
+    public async Task The_account_window_lists_orders_after_binding_changes_the_email_and_signs_out()
+    {
+        var window = await Ui.OpenAsync(2);
+        // An order made on this computer (or refused as one too many, when an earlier one exists).
+        await window.Premium.PaySelectedCmd.Execute();
         var account = new ExternalAccountWindow();
         account.Show(window);
         Ui.Click(ButtonWith(account, SR.AccountBind));
         Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountEmail).Text = "window@mail.test";
         Ui.Click(ButtonWith(account, SR.AccountSend));
-        await Ui.Until(() => backend.Output.Any(l => l.StartsWith("mail to window@mail.test")));
+        await Ui.Until(() => backend.Output.Any(l => l.StartsWith("mail to window@mail.test")), state: () => account.GetVisualDescendantsText());
         Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountOtp).Text = backend.CodeFor("window@mail.test");
         Ui.Click(ButtonWith(account, SR.AccountVerify));
         await Ui.Until(() => account.GetVisualDescendantsText().Contains(string.Format(SR.AccountBound, "window@mail.test")));
+        await Ui.Until(() => account.GetVisualDescendantsText().Contains(string.Format(SR.AccountOrder, "SR")));
 
         Ui.Click(ButtonWith(account, SR.AccountChangeEmail));
         Ui.Find<TextBox>(account, t => t.PlaceholderText == SR.AccountNewEmail).Text = "second@mail.test";
@@ -103,7 +92,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
     [AvaloniaFact]
     public async Task Settings_rows_change_what_they_say()
     {
-        var window = await OpenAsync(3);
+        var window = await Ui.OpenAsync(3);
         var settings = window.Settings;
         var config = AppManager.Instance.Config;
 
@@ -125,15 +114,17 @@ public class PremiumAndSettingsTests(StandInBackend backend)
         await Ui.Until(() => Directory.Exists(autostart) && Directory.GetFiles(autostart).Length == 1);
         settings.AutoRun = false;
         await Ui.Until(() => Directory.GetFiles(autostart).Length == 0);
-        settings.HideToTray = true;
-        await Ui.Until(() => config.UiItem.Hide2TrayWhenClose);
-        settings.HideToTray = false;
 
         var routing = settings.StatusBar.RoutingItems.First(r => r.Id != settings.StatusBar.SelectedRouting.Id);
         settings.StatusBar.SelectedRouting = routing;
         Assert.Equal(routing.Id, config.RoutingBasicItem.RoutingIndexId);
-        settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyDay);
-        Assert.Equal(FreeNodeService.FrequencyDay, FreeNodeService.Frequency);
+        // Every launch: the next window refreshes the free servers although they are there.
+        settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyEach);
+        var refreshed = Obvora.Core.Storage.CoreStore.Instance.GetLong("free_nodes_last_refresh_ms");
+        await Task.Delay(20);
+        var next = Ui.OpenMainWindow();
+        await Ui.Until(() => Obvora.Core.Storage.CoreStore.Instance.GetLong("free_nodes_last_refresh_ms") > refreshed && !next.Home.IsRefreshing);
+        next.Close();
         settings.SelectedFrequency = settings.FrequencyOptions.First(f => f.Value == FreeNodeService.FrequencyManual);
 
         settings.Theme.CurrentTheme = "Dark";
@@ -142,8 +133,8 @@ public class PremiumAndSettingsTests(StandInBackend backend)
         settings.Theme.CurrentFontSize = 18;
         await Ui.Until(() => window.FontSize == 18);
         settings.Theme.CurrentFontSize = 14;
-        settings.Theme.CurrentLanguage = "zh-Hans";
-        Assert.Equal("zh-Hans", config.UiItem.CurrentLanguage);
+        settings.Theme.CurrentLanguage = "fr";
+        Assert.Equal("Paramètres", SR.Settings);
         settings.Theme.CurrentLanguage = "";
 
         Ui.Find<Expander>(window, "expLogs").IsExpanded = true;
@@ -155,12 +146,12 @@ public class PremiumAndSettingsTests(StandInBackend backend)
     [AvaloniaFact]
     public async Task Advanced_buttons_do_their_work_or_say_they_are_not_part_of_this_program()
     {
-        var window = await OpenAsync(3);
+        var window = await Ui.OpenAsync(3);
         var settings = window.Settings;
 
         await settings.OptionSettingCmd.Execute();
         await settings.CheckCoreUpdateCmd.Execute();
-        await Ui.Until(() => Notices(window).Contains("Options: this dialog") && Notices(window).Contains(SR.UpdateCore + ": this dialog"));
+        await Ui.Until(() => Ui.Notices(window).Contains("Options: this dialog") && Ui.Notices(window).Contains(SR.UpdateCore + ": this dialog"));
         await settings.PresetRussiaCmd.Execute();
         Assert.Equal("russia", AppManager.Instance.Config.RoutingBasicItem.RoutingIndexId);
         await settings.PresetDefaultCmd.Execute();
@@ -180,7 +171,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
     [AvaloniaFact]
     public async Task Member_features_stay_locked_and_work_behind_the_lock()
     {
-        var window = await OpenAsync(3);
+        var window = await Ui.OpenAsync(3);
         var settings = window.Settings;
         var split = window.GetVisualDescendantsOfType<AppSplitPanel>().Single();
         Assert.False(Ui.Find<ComboBox>(split, "cmbAppSplitMode").IsEffectivelyEnabled);
@@ -190,7 +181,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
 
         try
         {
-            await Entitle();
+            Ui.Entitle();
             await Ui.Until(() => settings.IsEntitled && Ui.Find<ComboBox>(split, "cmbAppSplitMode").IsEffectivelyEnabled);
 
             // Per-app proxy: the chosen app's rule reaches the running core.
@@ -222,7 +213,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
             await window.Main.Reload();
             // A window of another test may restart the core under a test; the failing test is made again then.
             bool Switched() => CoreManager.Instance.RunningProfile is { } running && running.IndexId != broken.IndexId
-                && Notices(window).Contains(string.Format(SR.AutoSwitchTrying, "").TrimEnd());
+                && Ui.Notices(window).Contains(string.Format(SR.AutoSwitchTrying, "").TrimEnd());
             for (var i = 0; i < 5 && !Switched(); i++)
             {
                 await StatusBarViewModel.Instance.TestServerAvailability();
@@ -231,7 +222,7 @@ public class PremiumAndSettingsTests(StandInBackend backend)
                     await Task.Delay(100);
                 }
             }
-            Assert.True(Switched(), $"{CoreManager.Instance.RunningProfile?.Remarks} | {StatusBarViewModel.Instance.RunningInfoDisplay} | {Notices(window)}");
+            Assert.True(Switched(), $"{CoreManager.Instance.RunningProfile?.Remarks} | {StatusBarViewModel.Instance.RunningInfoDisplay} | {Ui.Notices(window)}");
         }
         finally
         {

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Obvora.Core.Entitlement;
 using v2rayN.Desktop.Views;
 using Common = v2rayN.Desktop.Common;
 
@@ -17,6 +18,28 @@ internal static class Ui
         var window = new MainWindow();
         window.Show();
         return window;
+    }
+
+    /// <summary>Opens the main window on a page once its launch refresh of the free servers has ended.</summary>
+    public static async Task<MainWindow> OpenAsync(int page = 0)
+    {
+        var window = OpenMainWindow();
+        window.FindControl<TabControl>("tabPages")!.SelectedIndex = page;
+        var home = window.Home;
+        await Until(() => home.FreeServersText.Length > 0 && !home.IsRefreshing
+            && home.FreeServersText != Common.SR.Refreshing && home.FreeServersText != string.Format(Common.SR.ServerCount, 0));
+        await Settle();
+        return window;
+    }
+
+    /// <summary>The notices the window shows now.</summary>
+    public static string Notices(MainWindow window) => Find<StackPanel>(window, "pnlNotices").GetVisualDescendantsText();
+
+    /// <summary>Stores an entitlement (an hour unless told), as a verified grant would; the test clears it.</summary>
+    public static void Entitle(long validMillis = 3_600_000)
+    {
+        var now = EntitlementStore.Now();
+        EntitlementStore.Store(new DefinitiveVerification(true, now, now + validMillis, ExternalEntitlementApi.Source), now + 86_400_000);
     }
 
     public static async Task Until(Func<bool> done, int seconds = 20, Func<string>? state = null)
