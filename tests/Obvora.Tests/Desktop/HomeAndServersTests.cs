@@ -43,14 +43,16 @@ public class HomeAndServersTests(StandInBackend backend)
     public async Task Servers_page_selects_a_server_keeps_it_across_a_refresh_and_refuses_a_member_only_one()
     {
         var config = AppManager.Instance.Config;
-        await ConfigHandler.AddBatchServers(config, Links.ProtectedVless("VIP", 18622), ProfileAccessPolicy.FreeSubId, false);
         var window = await Ui.OpenAsync(1);
         Ui.Find<ComboBox>(window, "cmbGroups").SelectedItem = window.Main.ProfilesViewModel.SubItems.First(s => s.Id == ProfileAccessPolicy.FreeSubId);
-        var list = await ServerListAsync(window, 5);
+        // Fresh rows have no measured delay, so the free quota locks none of them.
+        await RefreshFreeAsync(window, () => Ui.Click(Ui.Find<Button>(window, "btnRefreshGroup")));
+        await ConfigHandler.AddBatchServers(config, Links.ProtectedVless("VIP", 18622), ProfileAccessPolicy.FreeSubId, false);
+        var list = Ui.Find<ListBox>(window, "lstServers");
 
         var trojan = list.Items.Cast<ProfileItemModel>().First(p => p.Remarks == "Local Trojan");
         list.SelectedItem = trojan;
-        await Ui.Until(() => config.IndexId == trojan.IndexId);
+        await Ui.Until(() => config.IndexId == trojan.IndexId && list.ItemCount == 5);
 
         var vip = list.Items.Cast<ProfileItemModel>().First(p => ProfileAccessPolicy.IsProtected(p));
         list.SelectedItem = vip;
@@ -174,6 +176,8 @@ public class HomeAndServersTests(StandInBackend backend)
     {
         var window = await Ui.OpenAsync();
         window.Main.ProfilesViewModel.SelectedSub = await AppManager.Instance.GetSubItem(ProfileAccessPolicy.FreeSubId);
+        // Fresh rows have no measured delay, so the free quota, recomputed as the entitlement ends, locks none of them.
+        await RefreshFreeAsync(window, () => _ = window.Home.RefreshFreeServersAsync(true));
         await ConfigHandler.AddBatchServers(AppManager.Instance.Config, Links.ProtectedVless("VIP", 18622), ProfileAccessPolicy.FreeSubId, false);
         var vip = (await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId))!.Single(ProfileAccessPolicy.IsProtected);
         Ui.Entitle(validMillis: 6_000);
@@ -255,7 +259,8 @@ public class HomeAndServersTests(StandInBackend backend)
 
         await Ui.Until(() => window.Home.HasUpdate && window.Home.UpdateText == string.Format(SR.UpdateReady, "1.1.0"));
         Ui.Click(Ui.Find<Button>(window, "btnUpdate"));
-        await Ui.Until(() => exitRequested && File.Exists(unpacked));
+        // The tool waits up to 30 seconds for a running program of this name to end before it unpacks.
+        await Ui.Until(() => exitRequested && File.Exists(unpacked), 40);
         window.Close();
     }
 
@@ -284,11 +289,5 @@ public class HomeAndServersTests(StandInBackend backend)
         refresh();
         await Ui.Until(() => CoreStore.Instance.GetLong("free_nodes_last_refresh_ms") > last && !window.Home.IsRefreshing);
         await Ui.Settle();
-    }
-
-    private static async Task<ListBox> ServerListAsync(MainWindow window, int atLeast)
-    {
-        await Ui.Until(() => window.GetVisualDescendantsOfType<ListBox>().Any(l => l.Name == "lstServers" && l.ItemCount >= atLeast));
-        return Ui.Find<ListBox>(window, "lstServers");
     }
 }
