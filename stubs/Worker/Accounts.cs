@@ -12,9 +12,10 @@ internal sealed class Accounts
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromDays(30);
     private const int ResendSeconds = 30;
+    private const string ScopeId = "obvora-desktop";
     private static readonly object Capabilities = new
     {
-        emailChange = "dual_email", orderScope = "package", scopeId = "obvora-desktop", scopePackages = new[] { "com.allatra.obvora.desktop" },
+        emailChange = "dual_email", orderScope = "package", scopeId = ScopeId, scopePackages = new[] { "com.allatra.obvora.desktop" },
     };
 
     private sealed record Challenge(string DeviceId, string Email, string Code, DateTimeOffset ExpiresAt);
@@ -119,7 +120,7 @@ internal sealed class Accounts
                     {
                         changeId = id, expiresAtMillis = change.ExpiresAt.ToUnixTimeMilliseconds(), retryAfterSeconds = ResendSeconds,
                         oldEmail = change.OldEmail, newEmail = change.NewEmail,
-                        scopeId = "obvora-desktop", scopePackages = new[] { "com.allatra.obvora.desktop" }, orderScope = "package",
+                        scopeId = ScopeId, scopePackages = new[] { "com.allatra.obvora.desktop" }, orderScope = "package",
                     });
                 }
                 case "confirm_email_change":
@@ -128,7 +129,7 @@ internal sealed class Accounts
                     {
                         return Error("account_session_required", 401);
                     }
-                    if (Field("confirmScopeId") != "obvora-desktop")
+                    if (Field("confirmScopeId") != ScopeId)
                     {
                         return Error("email_change_scope_changed", 409);
                     }
@@ -140,7 +141,7 @@ internal sealed class Accounts
                     _changes.Remove(Field("changeId")!);
                     _sessions[deviceId] = (change.NewEmail, now + SessionLifetime);
                     orders.Bind(deviceId, change.NewEmail);
-                    return State(_sessions[deviceId], orders.Of(deviceId, change.NewEmail).Count, "obvora-desktop");
+                    return State(_sessions[deviceId], orders.Of(deviceId, change.NewEmail).Count, ScopeId);
                 }
                 default:
                     return Error("unavailable", 400);
