@@ -274,9 +274,10 @@ public partial class SettingsViewModel : MyReactiveObject
             .Subscribe(on =>
             {
                 // The status bar keeps the proxy mode as an int and only 1 counts as on, so
-                // turning the switch off writes 0, even if the bar held another mode before.
+                // turning the switch off writes 0 only over 1: another mode the bar was set to
+                // stays.
                 var value = on ? 1 : 0;
-                if (StatusBar.SystemProxySelected != value)
+                if (StatusBar.SystemProxySelected != value && (on || StatusBar.SystemProxySelected == 1))
                 {
                     StatusBar.SystemProxySelected = value;
                 }

@@ -531,8 +531,9 @@ public sealed class ExternalAccountWindow : Window
                     var response = success.Response;
                     // A success reply is still refused unless it is verified, its session has not
                     // expired, and for a change the scope matches the one the user confirmed.
-                    // Checking Verified against true also rejects a null value.
-                    if (response.Verified != true || response.SessionExpiresAtMillis <= Now
+                    // Checking Verified against true, and the expiry against now, also rejects a
+                    // null value.
+                    if (response.Verified != true || !(response.SessionExpiresAtMillis > Now)
                         || changing && response.ScopeId != confirmedScope)
                     {
                         FormFailure(new("unavailable", 0));

@@ -1,6 +1,7 @@
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Primitives;
+using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using v2rayN.Desktop.ViewModels;
@@ -16,8 +17,8 @@ namespace v2rayN.Desktop.Views
         {
             InitializeComponent();
 
-            // Bindings added here are disposed when the view deactivates and set up again on the
-            // next activation.
+            // Bindings and handlers added here are disposed when the view deactivates and set up
+            // again on the next activation.
             this.WhenActivated(disposables =>
             {
                 this.OneWayBind(ViewModel, vm => vm.CurrentServerText, v => v.txtCurrentServer.Text).DisposeWith(disposables);
@@ -45,7 +46,7 @@ namespace v2rayN.Desktop.Views
                     entitled => entitled ? Common.SR.TrafficAnalysis : Common.SR.GoPremium).DisposeWith(disposables);
                 // The click checks IsEntitled at click time; the label bound above does not itself
                 // decide which action runs.
-                btnTraffic.Click += (_, _) =>
+                btnTraffic.AddDisposableHandler(Button.ClickEvent, (_, _) =>
                 {
                     // A null ViewModel is not equal to true, so it takes the premium-offer branch
                     // like a non-member.
@@ -67,7 +68,7 @@ namespace v2rayN.Desktop.Views
                     {
                         PromoCards.RequestPremium("traffic");
                     }
-                };
+                }).DisposeWith(disposables);
 
                 // 有新版本时显示更新横幅。
                 this.OneWayBind(ViewModel, vm => vm.HasUpdate, v => v.bdUpdate.IsVisible).DisposeWith(disposables);
@@ -78,10 +79,10 @@ namespace v2rayN.Desktop.Views
                 this.BindCommand(ViewModel, vm => vm.ApplyUpdateCmd, v => v.btnUpdate).DisposeWith(disposables);
 
                 // 切换服务器按钮：请求显示服务器列表。
-                btnChangeServer.Click += (_, _) => ViewModel?.ShowServersRequested.Publish();
+                btnChangeServer.AddDisposableHandler(Button.ClickEvent, (_, _) => ViewModel?.ShowServersRequested.Publish()).DisposeWith(disposables);
 
                 // 点击会员卡片 => 跳转开通会员页。
-                bdMembership.PointerPressed += (_, _) => ViewModel?.OpenPremiumRequested.Publish();
+                bdMembership.AddDisposableHandler(PointerPressedEvent, (_, _) => ViewModel?.OpenPremiumRequested.Publish()).DisposeWith(disposables);
                 // The membership card shows only for non-members, driven by the same IsEntitled
                 // value as the traffic button.
                 this.OneWayBind(ViewModel, vm => vm.IsEntitled, v => v.bdMembership.IsVisible,

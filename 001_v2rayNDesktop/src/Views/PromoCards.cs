@@ -367,9 +367,10 @@ public class PromoInterstitial : Border
                 var cta = PromoCards.CtaButton(promo);
                 cta.HorizontalAlignment = HorizontalAlignment.Stretch;
                 cta.HorizontalContentAlignment = HorizontalAlignment.Center;
-                // Closes the interstitial after the CTA's own Open runs; the CTA marks its click
-                // handled so the sheet's press handler does not open the promo a second time.
-                cta.Click += (_, _) => Close();
+                // Closes the interstitial after the CTA's own Open runs. The CTA marks its click
+                // handled so the sheet's press handler does not open the promo a second time, so
+                // this handler asks for handled clicks too.
+                cta.AddHandler(Button.ClickEvent, (_, _) => Close(), handledEventsToo: true);
                 textStack.Children.Add(cta);
             }
 

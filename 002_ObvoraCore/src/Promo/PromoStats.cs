@@ -84,17 +84,21 @@ public sealed class PromoStats
                 return;
             }
 
-            // The table is emptied while holding the lock, so events counted during the upload
-            // land in a fresh table instead of being lost or sent twice.
-            batch = _counts.Select(c => (c.Key.Event, c.Key.Key, c.Value)).ToList();
-            _counts.Clear();
+            // The batch (at most 64 pairs of at most 10000 each) leaves the table while holding the
+            // lock, so events counted during the upload are neither lost nor sent twice, and what
+            // did not fit stays for the next flush.
+            batch = _counts.Take(64).Select(c => (c.Key.Event, c.Key.Key, Math.Min(c.Value, 10000))).ToList();
+            foreach (var (evt, key, count) in batch)
+            {
+                if ((_counts[(evt, key)] -= count) == 0) _counts.Remove((evt, key));
+            }
         }
 
         var body = JsonSerializer.Serialize(new
         {
             platform = "desktop",
             appVersion = ProductInfo.VersionCode,
-            events = batch.Take(64).Select(b => new { @event = b.Event, key = b.Key, count = Math.Min(b.Count, 10000) })
+            events = batch.Select(b => new { @event = b.Event, key = b.Key, count = b.Count })
         });
         // The first success ends the loop; a non-success status moves on to the next URL without
         // logging.

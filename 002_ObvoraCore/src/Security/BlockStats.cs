@@ -45,9 +45,13 @@ public static class BlockStats
                 return;
             }
 
+            // The hits go into a copy that then replaces the cache, so a reader still enumerating
+            // the instance Current gave it never sees it change.
             var stats = Load();
+            stats = new BlockStatsPolicy.Stats { Total = stats.Total, Days = new(stats.Days), ReportedWeek = stats.ReportedWeek };
             BlockStatsPolicy.Add(stats, DateTime.Now, _pending);
             _pending = 0;
+            _stats = stats;
             Save(stats);
         }
 
@@ -77,8 +81,8 @@ public static class BlockStats
 
     private static BlockStatsPolicy.Stats Load()
     {
-        // After the first read the cached instance is the source of truth, and Save only writes it
-        // back.
+        // After the first read the cached instance is the source of truth (Flush replaces it), and
+        // Save only writes it back.
         if (_stats is not null)
         {
             return _stats;

@@ -50,6 +50,7 @@ public sealed class DesktopUpdateService
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
 
     private Task<bool>? _prefetch;
+    private string? _prefetchSha256;
 
     private static readonly Lazy<DesktopUpdateService> _instance = new(() => new DesktopUpdateService());
 
@@ -269,14 +270,15 @@ public sealed class DesktopUpdateService
             }
 
             var running = _prefetch;
-            // Only an unfinished task is joined. A finished or failed one lets a new download
-            // start.
-            if (running is { IsCompleted: false })
+            // Only an unfinished task for the same offer is joined. A finished or failed one, or
+            // one for another offer, lets a new download start.
+            if (running is { IsCompleted: false } && _prefetchSha256 == info.Sha256)
             {
                 return _prefetch!;
             }
 
             // CancellationToken.None inside: a background prefetch is not tied to any caller.
+            _prefetchSha256 = info.Sha256;
             _prefetch = Task.Run(() => this.DownloadPrefetchAsync(info));
             return _prefetch;
         }
@@ -291,7 +293,12 @@ public sealed class DesktopUpdateService
 
         lock (this)
         {
-            // Set under the same lock PrefetchAsync reads it with.
+            // Set under the same lock PrefetchAsync reads it with, and only for the offer asked
+            // for last.
+            if (_prefetchSha256 != info.Sha256)
+            {
+                return false;
+            }
             Ready = info;
         }
 

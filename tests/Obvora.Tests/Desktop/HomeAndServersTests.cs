@@ -212,6 +212,23 @@ public class HomeAndServersTests(StandInBackend backend)
         await Ui.Until(() => tabs.SelectedIndex == 1);
         window.Home.OpenPremiumRequested.Publish();
         await Ui.Until(() => tabs.SelectedIndex == 2);
+        // Home shown again: one click of its buttons is one request.
+        var requests = 0;
+        void Count(string source) => requests++;
+        PromoCards.PremiumRequested += Count;
+        using (window.Home.ShowServersRequested.Listen(_ => requests++))
+        {
+            tabs.SelectedIndex = 0;
+            await Ui.Settle();
+            Ui.Click(Ui.Find<Button>(window, "btnTraffic"));
+            await Ui.Until(() => tabs.SelectedIndex == 2);
+            tabs.SelectedIndex = 0;
+            await Ui.Settle();
+            Ui.Click(Ui.Find<Button>(window, "btnChangeServer"));
+        }
+        PromoCards.PremiumRequested -= Count;
+        Assert.Equal(2, requests);
+        await Ui.Until(() => tabs.SelectedIndex == 1);
 
         // Threats blocked in a week that has ended make a report for a member.
         BlockStatsPolicy.Add(BlockStats.Current, DateTime.Now.AddDays(-7), 5);
@@ -223,6 +240,12 @@ public class HomeAndServersTests(StandInBackend backend)
             Assert.Contains(string.Format(SR.WeeklyReportText, 5, BlockStats.Current.Total), report.GetVisualDescendantsText());
             Ui.Click(Ui.Find<Button>(report, b => Equals(b.Content, SR.GotIt)));
             await Ui.Until(() => !report.IsVisible);
+            // A flush of new hits leaves alone the stats a reader is going through.
+            var read = BlockStats.Current;
+            var total = read.Total;
+            BlockStats.RecordHit();
+            BlockStats.Flush();
+            Assert.Equal((total, total + 1), (read.Total, BlockStats.Current.Total));
             Ui.Click(Ui.Find<Button>(memberCard, b => Equals(b.Content, SR.MemberCardManage)));
             await Ui.Until(() => tabs.SelectedIndex == 2);
         }
@@ -245,6 +268,17 @@ public class HomeAndServersTests(StandInBackend backend)
         await PromoStats.Instance.FlushAsync();
         await Ui.Until(() => backend.Output.Any(l => l.StartsWith("promo stats:")
             && l.Contains("\"event\":\"click\",\"key\":\"home:premium-home\"") && l.Contains("\"event\":\"premium_open\",\"key\":\"promo\"")));
+
+        // The connect promo's own button opens Premium and closes the promo.
+        CoreStore.Instance.Set("promo_interstitial_shown", null);
+        CoreStore.Instance.Set("promo_interstitial_last_ms", null);
+        tabs.SelectedIndex = 0;
+        var sheet = window.GetVisualDescendantsOfType<PromoInterstitial>().Single();
+        var closed = sheet.ShowAndWaitAsync(PromoPolicy.TriggerConnect);
+        Ui.Click(Ui.Find<Button>(sheet, b => Equals(b.Content, "See plans")));
+        await Ui.Until(() => closed.IsCompleted && !sheet.IsVisible && tabs.SelectedIndex == 2);
+        // Later windows meet no launch promo again.
+        PromoService.Instance.RecordInterstitialShown("launch-card");
         window.Close();
     }
 

@@ -99,6 +99,12 @@ public class PremiumAndSettingsTests(StandInBackend backend)
         settings.SystemProxyOn = true;
         await Ui.Settle();
         Assert.NotNull(SysProxyHandler.SystemProxy);
+        // Another proxy mode chosen in the status bar turns the row off and stays.
+        settings.StatusBar.SystemProxySelected = 2;
+        await Ui.Settle();
+        Assert.Equal((false, 2), (settings.SystemProxyOn, settings.StatusBar.SystemProxySelected));
+        settings.SystemProxyOn = true;
+        await Ui.Settle();
         settings.SystemProxyOn = false;
         await Ui.Settle();
         Assert.Null(SysProxyHandler.SystemProxy);
