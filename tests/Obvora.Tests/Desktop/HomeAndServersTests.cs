@@ -270,6 +270,7 @@ public class HomeAndServersTests(StandInBackend backend)
             && l.Contains("\"event\":\"click\",\"key\":\"home:premium-home\"") && l.Contains("\"event\":\"premium_open\",\"key\":\"promo\"")));
 
         // The connect promo's own button opens Premium and closes the promo.
+        var shown = CoreStore.Instance.Get("promo_interstitial_shown");
         CoreStore.Instance.Set("promo_interstitial_shown", null);
         CoreStore.Instance.Set("promo_interstitial_last_ms", null);
         tabs.SelectedIndex = 0;
@@ -277,8 +278,7 @@ public class HomeAndServersTests(StandInBackend backend)
         var closed = sheet.ShowAndWaitAsync(PromoPolicy.TriggerConnect);
         Ui.Click(Ui.Find<Button>(sheet, b => Equals(b.Content, "See plans")));
         await Ui.Until(() => closed.IsCompleted && !sheet.IsVisible && tabs.SelectedIndex == 2);
-        // Later windows meet no launch promo again.
-        PromoService.Instance.RecordInterstitialShown("launch-card");
+        CoreStore.Instance.Set("promo_interstitial_shown", shown);
         window.Close();
     }
 
