@@ -87,7 +87,7 @@ public partial class PremiumView : ReactiveUserControl<PremiumViewModel>
             this.OneWayBind(ViewModel, vm => vm.IsBusy, v => v.btnRedeem.IsEnabled, busy => !busy).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.IsBusy, v => v.btnPay.IsEnabled, busy => !busy).DisposeWith(disposables);
 
-            btnCopyRestoreCode.Click += async (_, _) =>
+            btnCopyRestoreCode.AddDisposableHandler(Button.ClickEvent, async (_, _) =>
             {
                 var code = ViewModel?.RestoreCode;
                 // With no restore code, nothing is copied and no "copied" notice is shown.
@@ -97,7 +97,7 @@ public partial class PremiumView : ReactiveUserControl<PremiumViewModel>
                 }
                 await AvaUtils.SetClipboardData(this, ViewModel!.RestoreCode);
                 NoticeManager.Instance.Enqueue(SR.Copied);
-            };
+            }).DisposeWith(disposables);
 
             if (ViewModel is not null)
             {
