@@ -270,7 +270,7 @@ public sealed class SmartConfigFetcher
 			source.ConsecutiveFailures++;
 			source.LastFailureTime = Environment.TickCount64;
 			// Example: 90 drops to 72, then 57.6. It never reaches zero by decay alone.
-			source.HealthScore = Math.Max(0, source.HealthScore * HealthDecay);
+			source.HealthScore = Math.Max(HealthMin, source.HealthScore * HealthDecay);
 			Logging.SaveLog($"Obvora: source #{_sources.IndexOf(source) + 1} failed: {reason} (health={source.HealthScore:F1}, failures={source.ConsecutiveFailures})");
 		}
 	}

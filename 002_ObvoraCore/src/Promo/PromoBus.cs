@@ -146,9 +146,9 @@ public sealed record PromoView(
     /// Defaults: show at launch, close after 3 seconds, at most once per day, 120 minutes between
     /// repeats and a 1-minute gap after any promo.
     /// </summary>
-    public string Trigger { get; init; } = "launch";
+    public string Trigger { get; init; } = PromoPolicy.TriggerLaunch;
     public int CloseAfterSeconds { get; init; } = 3;
     public int MaxPerDay { get; init; } = 1;
     public int MinIntervalMinutes { get; init; } = 120;
-    public int GapAfterAnyMinutes { get; init; } = 1;
+    public int GapAfterAnyMinutes { get; init; } = PromoPolicy.DefaultGapAfterAnyMinutes;
 }

@@ -378,7 +378,7 @@ public sealed class DesktopUpdateService
         await using var input = await response.Content.ReadAsStreamAsync(ct);
         // File.Create truncates, so a retry from another mirror starts from an empty file.
         await using var output = File.Create(target);
-        var buffer = new byte[MaxDocumentBytes];
+        var buffer = new byte[64 * 1024];
         long read = 0;
         using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The timer is rearmed after every read, so only a gap of 60 seconds with no data cancels
