@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using Obvora.Core.Crypto;
 using ServiceLib.Common;
 
 namespace Obvora.Core.Config;
@@ -307,7 +308,7 @@ public sealed class SmartConfigFetcher
 	{
 		// The file name depends only on the path, truncated to 20 characters, so the same path
 		// maps to the same file across runs.
-		var h = Obvora.Core.Crypto.Base64Url.Sha256("cache\n" + path)[..20];
+		var h = Base64Url.Sha256("cache\n" + path)[..20];
 		return Path.Combine(_cacheDir, h + ".bin");
 	}
 

@@ -18,10 +18,9 @@ public static class VpnEncrypt
     {
         try
         {
-            var effectiveKey = secretKey ?? AppSecrets.Instance.VpnEncryptKey;
             var clean = new string(encoded.Where(c => !char.IsWhiteSpace(c)).ToArray());
             var bytes = Convert.FromBase64String(clean);
-            using var aes = CreateAes(effectiveKey);
+            using var aes = CreateAes(secretKey ?? AppSecrets.Instance.VpnEncryptKey);
             var plain = aes.DecryptCbc(bytes, aes.IV, PaddingMode.PKCS7);
             return Encoding.UTF8.GetString(plain);
         }

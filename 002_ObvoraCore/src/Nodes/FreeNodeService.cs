@@ -54,7 +54,7 @@ public sealed class FreeNodeService
         {
             var f = CoreStore.Instance.Get(FrequencyKey);
             // Any stored value other than Each or Day, including none at all, reads as Manual.
-            return f is FrequencyEach or FrequencyDay ? CoreStore.Instance.Get(FrequencyKey)! : FrequencyManual;
+            return f is FrequencyEach or FrequencyDay ? f : FrequencyManual;
         }
         set => CoreStore.Instance.Set(FrequencyKey, value);
     }

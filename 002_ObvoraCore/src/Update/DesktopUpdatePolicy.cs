@@ -59,8 +59,7 @@ public static class DesktopUpdatePolicy
         var ordered = mirrors.Where(m => !string.IsNullOrWhiteSpace(m.Base)).ToList();
         // With a Chinese locale and the VPN on, no tier is preferred.
         if (chinese && vpnConnected) return ordered;
-        var preferred = chinese ? (Func<ConfigResponse.Mirror, bool>)(m => m.Cn)
-                                : m => m.Abroad;
+        Func<ConfigResponse.Mirror, bool> preferred = chinese ? m => m.Cn : m => m.Abroad;
         var result = new List<ConfigResponse.Mirror>();
         // Where is a stable filter, so each tier keeps the document's relative order.
         result.AddRange(ordered.Where(preferred));

@@ -279,14 +279,14 @@ public sealed class DesktopUpdateService
 
             // CancellationToken.None inside: a background prefetch is not tied to any caller.
             _prefetchSha256 = info.Sha256;
-            _prefetch = Task.Run(() => this.DownloadPrefetchAsync(info));
+            _prefetch = Task.Run(() => DownloadPrefetchAsync(info));
             return _prefetch;
         }
     }
 
     private async Task<bool> DownloadPrefetchAsync(DesktopUpdateInfo info)
     {
-        if (await this.DownloadAsync(info, null, CancellationToken.None) == null)
+        if (await DownloadAsync(info, null, CancellationToken.None) == null)
         {
             return false;
         }
