@@ -133,9 +133,9 @@ public static class AppSplit
         var parts = path.Split('/');
         // drive + directory + basename, or there is no folder left to own
         if (parts.Length < 3) return null;
-        var base1 = Squash(Path.GetFileNameWithoutExtension(parts[^1]));
+        var stem = Squash(Path.GetFileNameWithoutExtension(parts[^1]));
         // a thin stem cannot prove ownership by substring
-        if (base1.Length < 3) return null;
+        if (stem.Length < 3) return null;
         // Only the two nearest parents are checked, and never index 0. Index 0 is the drive, or
         // the empty segment before a leading "/" on Linux. Example: C:/Apps/Foo/bin/foo.exe skips
         // "bin" and returns "C:/Apps/Foo/".
@@ -144,7 +144,7 @@ public static class AppSplit
             var dir = Squash(parts[d]);
             // Folder names shorter than 3 characters would match too loosely by substring.
             if (dir.Length < 3) continue;
-            if (dir.Contains(base1) || base1.Contains(dir))
+            if (dir.Contains(stem) || stem.Contains(dir))
                 return string.Join('/', parts[..(d + 1)]) + "/";
         }
         return null;
