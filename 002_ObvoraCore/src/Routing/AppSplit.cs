@@ -61,7 +61,7 @@ public static class AppSplit
             value.Count == 0 ? null : JsonSerializer.Serialize(value.Take(MaxEntries)));
     }
 
-    /// <summary>ProGate: off without entitlement — the control's state stays
+    /// <summary>Off without entitlement — the control's state stays
     /// persisted, but the config goes out unchanged.</summary>
     public static bool IsActive =>
         IsSupported && Mode != ModeOff && Entries.Count > 0 &&
