@@ -204,8 +204,7 @@ public partial class HomeViewModel : MyReactiveObject
             ProfileAccessHooks.DeniedMessage = SR.PremiumRequired;
 
             _ = CheckUpdateAsync(manual: false);
-            var profiles = await AppManager.Instance.ProfileItems("30e3cf73579bd567ce998616eb165388");
-            var free = profiles ?? [];
+            var free = await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId) ?? [];
             await UpdateFreeCountAsync();
             await FreeQuota.RecomputeAsync();
             var entitled = EntitlementStore.IsEntitled();
@@ -387,7 +386,7 @@ public partial class HomeViewModel : MyReactiveObject
             switch (result.Status)
             {
                 case FreeNodeRefreshStatus.Imported:
-                    var profiles = await AppManager.Instance.ProfileItems("30e3cf73579bd567ce998616eb165388") ?? [];
+                    var profiles = await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId) ?? [];
                     var visibleCount = profiles.Count(p => ProfileAccessPolicy.CanAccess(p, EntitlementStore.IsEntitled()));
                     NoticeManager.Instance.Enqueue(string.Format(SR.RefreshDone, visibleCount));
                     if (!hadActiveServer && _config.IndexId.IsNotEmpty())
@@ -404,7 +403,7 @@ public partial class HomeViewModel : MyReactiveObject
 
     private async Task UpdateFreeCountAsync()
     {
-        var profiles = await AppManager.Instance.ProfileItems("30e3cf73579bd567ce998616eb165388") ?? [];
+        var profiles = await AppManager.Instance.ProfileItems(ProfileAccessPolicy.FreeSubId) ?? [];
         var entitled = EntitlementStore.IsEntitled();
         var visible = profiles.Where(p => ProfileAccessPolicy.CanAccess(p, entitled)).ToList();
         var count = visible.Count;
@@ -509,7 +508,7 @@ public partial class HomeViewModel : MyReactiveObject
             // is open for selection.
             ServerSelectionPolicy.FailureInfo? FailureOf(string _) => null;
             var next = ServerSelectionPolicy.NextAvailableServer(
-                ids, rejected, DelayOf, FailureOf, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 2 * 60 * 1000);
+                ids, rejected, DelayOf, FailureOf, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ServerSelectionPolicy.DefaultFailureCooldownMillis);
             if (next is not null)
             {
                 await _main.ProfilesViewModel.SetDefaultServer(next);

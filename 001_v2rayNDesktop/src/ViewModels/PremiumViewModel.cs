@@ -322,7 +322,7 @@ public partial class PremiumViewModel : MyReactiveObject
             }
 
             OrderText = string.Format(SR.OrderWaiting, order.OrderNo);
-            PromoStats.Instance.Count("order", $"{plan.ProductId}:{channel}");
+            PromoStats.Instance.Count(PromoStats.Order, $"{plan.ProductId}:{channel}");
 
             // Checkout may stall behind the tunnel, so pause it while paying.
             await PaymentVpnPause.PauseForPaymentAsync();
@@ -413,7 +413,7 @@ public partial class PremiumViewModel : MyReactiveObject
                     switch (status)
                     {
                         case ExternalOrderStatus.Paid paid:
-                            PromoStats.Instance.Count("paid", pending.ProductId);
+                            PromoStats.Instance.Count(PromoStats.Paid, pending.ProductId);
                             // One paid order settles the purchase, so every other pending order is
                             // dropped. The return then ends the loop without reaching the resume
                             // call after it.

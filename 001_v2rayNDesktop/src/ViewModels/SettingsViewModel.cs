@@ -120,9 +120,9 @@ public partial class SettingsViewModel : MyReactiveObject
 
     public List<FrequencyOption> FrequencyOptions { get; } =
     [
-        new("Each", SR.FrequencyEach),
-        new("Day", SR.FrequencyDay),
-        new("Manual", SR.FrequencyManual),
+        new(FreeNodeService.FrequencyEach, SR.FrequencyEach),
+        new(FreeNodeService.FrequencyDay, SR.FrequencyDay),
+        new(FreeNodeService.FrequencyManual, SR.FrequencyManual),
     ];
 
     // Shared window-level commands each settings row's button fires.

@@ -174,10 +174,10 @@ public static class PromoCards
 
     public static void Open(PromoView promo)
     {
-        PromoStats.Instance.Count("click", $"{promo.Placement}:{promo.Id}");
+        PromoStats.Instance.Count(PromoStats.Click, $"{promo.Placement}:{promo.Id}");
         // Premium promos raise the upgrade request instead of opening a link; other links open
         // only when the policy accepts them, otherwise the click is counted and nothing opens.
-        if (promo.Action == "premium")
+        if (promo.Action == PromoPolicy.ActionPremium)
         {
             PremiumRequested?.Invoke("promo");
             return;
@@ -193,7 +193,7 @@ public static class PromoCards
 public class PromoHost : StackPanel
 {
     public static readonly StyledProperty<string> PlacementProperty =
-        AvaloniaProperty.Register<PromoHost, string>(nameof(Placement), "home");
+        AvaloniaProperty.Register<PromoHost, string>(nameof(Placement), PromoPolicy.PlacementHome);
 
     public string Placement
     {
@@ -254,7 +254,7 @@ public class PromoHost : StackPanel
         {
             // Impressions are not counted at build time here; CountImpressions counts them only
             // while the host is effectively visible.
-            Children.Add(PromoCards.Build(promo, Placement == "servers" ? PromoCardStyle.Feed : PromoCardStyle.Banner, countImpression: false));
+            Children.Add(PromoCards.Build(promo, Placement == PromoPolicy.PlacementServers ? PromoCardStyle.Feed : PromoCardStyle.Banner, countImpression: false));
         }
         _shown = promos;
         // An empty placement hides the whole host so its spacing does not leave a gap.
@@ -401,7 +401,7 @@ public class PromoInterstitial : Border
             _closable = false;
             IsVisible = true;
             PromoService.Instance.RecordInterstitialShown(promo.Id);
-            PromoStats.Instance.Count("impression", "interstitial:" + promo.Id);
+            PromoStats.Instance.Count(PromoStats.Impression, "interstitial:" + promo.Id);
 
             // The countdown is whichever is longer, the campaign's own delay or the caller's
             // minimum; with 5 and 3 the close button shows 5, 4, 3, 2, 1 and enables after about
