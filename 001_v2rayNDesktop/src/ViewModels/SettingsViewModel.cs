@@ -15,8 +15,6 @@ using Obvora.Core;
 using Obvora.Core.Entitlement;
 using Obvora.Core.Nodes;
 using Obvora.Core.Security;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 
 namespace v2rayN.Desktop.ViewModels;
 
@@ -42,7 +40,7 @@ public partial class SettingsViewModel : MyReactiveObject
 
     // Guards toggle sync so an entitlement change doesn't fire a reload
     // or change the auto-switch setting.
-    private bool _syncingSecureBrowsing;
+    private bool _syncingEntitlement;
 
     // Kept for the app-update "Check now" action in the About card.
     private readonly HomeViewModel _home;
@@ -182,7 +180,7 @@ public partial class SettingsViewModel : MyReactiveObject
                 // The guard is on while the entitlement handler resyncs the switch, so a
                 // lock-driven change to false never turns the stored setting off; a later
                 // re-entitlement restores the user's choice.
-                if (!_syncingSecureBrowsing && IsEntitled)
+                if (!_syncingEntitlement && IsEntitled)
                 {
                     AutoSwitchService.Enabled = on;
                 }
@@ -204,10 +202,10 @@ public partial class SettingsViewModel : MyReactiveObject
             // The flag is set and cleared synchronously around both assignments, and the
             // AutoSwitch and SecureBrowsing handlers read it before their first await, so they see
             // it as true during the resync.
-            _syncingSecureBrowsing = true;
+            _syncingEntitlement = true;
             SecureBrowsing = entitled && Obvora.Core.Security.SecureBrowsing.Enabled;
             AutoSwitch = entitled && AutoSwitchService.Enabled;
-            _syncingSecureBrowsing = false;
+            _syncingEntitlement = false;
             RefreshBlockStats();
         });
 
@@ -215,7 +213,7 @@ public partial class SettingsViewModel : MyReactiveObject
             .Skip(1)
             .SubscribeAsync(async on =>
             {
-                if (_syncingSecureBrowsing)
+                if (_syncingEntitlement)
                 {
                     return; // entitlement change — sync only, no reload
                 }

@@ -54,7 +54,7 @@ public partial class PremiumView : ReactiveUserControl<PremiumViewModel>
         {
             // The XAML binds Plans, Channels, Codes and CopyCmd through DataContext, so it
             // must point at the same view model as the ReactiveUI bindings.
-            this.DataContext = ViewModel;
+            DataContext = ViewModel;
             this.OneWayBind(ViewModel, vm => vm.StatusText, v => v.txtVipDesc.Text).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.ValidUntilText, v => v.txtValidUntil.Text).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.IsEntitled, v => v.bdMember.IsVisible).DisposeWith(disposables);
@@ -95,7 +95,7 @@ public partial class PremiumView : ReactiveUserControl<PremiumViewModel>
                 {
                     return;
                 }
-                await AvaUtils.SetClipboardData(this, ViewModel!.RestoreCode);
+                await AvaUtils.SetClipboardData(this, code);
                 NoticeManager.Instance.Enqueue(SR.Copied);
             }).DisposeWith(disposables);
 
