@@ -126,14 +126,14 @@ public sealed class TrafficWindow : Window
     {
         if (kib <= 0) return "0 B";
         if (kib < 1) return $"{kib * 1024:f0} B";
-        var u = new[] { "KB", "MB", "GB", "TB" };
+        var units = new[] { "KB", "MB", "GB", "TB" };
         var i = 0;
-        while (kib >= 1024 && i < u.Length - 1)
+        while (kib >= 1024 && i < units.Length - 1)
         {
             kib /= 1024;
             i++;
         }
-        return $"{kib:f1} {u[i]}";
+        return $"{kib:f1} {units[i]}";
     }
 
     private void Update()
